@@ -1,0 +1,244 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Velnefen.Search;
+using Velnefen.Search.HtmlParser;
+using Velnefen.Search.xTask;
+
+namespace Velnefen.Search.Ikea
+{
+    /// <summary>
+    /// Scrapes the Japanese shop search page and raises IkeaEventHander once for each valid record
+    /// found, in page order.
+    /// </summary>
+    public class Ikea
+    {
+        private static string site = @"http://www.ikea.com";
+        private static Dictionary<string, string> area = new Dictionary<string, string>() { { "jp", "/jp/ja" } };
+        private static string urlQuery = Ikea.site + Ikea.area["jp"] + @"/search/?query=";
+
+        public delegate void _IkeaEvent(IkeaRecord newrecord);
+        private static _IkeaEvent _event;
+        /// <summary>
+        /// Lock-free event accessors: each retries Delegate.Combine or Remove until CompareExchange
+        /// sees _event unchanged, so concurrent subscribers are not lost.
+        /// </summary>
+        public static event _IkeaEvent IkeaEventHander
+        {
+            add
+            {
+                _IkeaEvent ihandler;
+                _IkeaEvent compareValue;
+                ihandler = _event;
+                do
+                {
+                    compareValue = ihandler;
+                    _IkeaEvent value2 = (_IkeaEvent)Delegate.Combine(compareValue, value);
+                    ihandler = Interlocked.CompareExchange(ref _event, value2, compareValue);
+                }
+                while (ihandler != compareValue);
+            }
+            remove
+            {
+                _IkeaEvent ihandler;
+                _IkeaEvent compareValue;
+                ihandler = _event;
+                do
+                {
+                    compareValue = ihandler;
+                    _IkeaEvent value2 = (_IkeaEvent)Delegate.Remove(compareValue, value);
+                    ihandler = Interlocked.CompareExchange(ref _event, value2, compareValue);
+                }
+                while (ihandler != compareValue);
+            }
+        }
+        public static string Site(string country)
+        {
+            // Only an empty country returns the bare site; any other value, whatever it is, yields
+            // the "jp" path.
+            if (country == string.Empty) return site;
+            return Ikea.site + Ikea.area["jp"];
+        }
+
+        /// <summary>
+        /// Static and never reset, so it counts product cells across every Search call and thread.
+        /// </summary>
+        private static int count = 0;
+        public static List<IkeaRecord> Search(string keywords)
+        {
+            // Spaces become '+' for the query string; no other characters are escaped.
+            string keys = keywords.Replace(" ", "+");
+            HtmlDoc html = new HtmlDoc();
+            HtmlDocument doc = html.Get(Ikea.urlQuery + keys);
+            List<IkeaRecord> searchResults = new List<IkeaRecord>();
+            try
+            {
+                if (doc != null && doc.DocumentNode != null)
+                {//include table: productsTable
+                    HtmlNode tt = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
+                    // A body whose Id is "productDisplay" means the search went straight to a
+                    // single product page, handled in the else branch.
+                    if (tt != null && tt.Id != "productDisplay")
+                    {
+                        HtmlNode t1 = HtmlDoc.GetInner(tt, "div", "id", "allContent");
+                        t1 = HtmlDoc.GetInner(t1, "div", "id", "mainPadding");
+                        t1 = HtmlDoc.GetInner(t1, "div", "id", "main");
+                        t1 = HtmlDoc.GetInner(t1, "div", "class", "rightContent");
+                        t1 = HtmlDoc.GetInner(t1, "div", "id", "productsContainer");
+                        HtmlNode t2 = HtmlDoc.GetInner(t1, "table", "id", "productsTable");
+                        // If any lookup in the chain above finds nothing, t2 is null here and the
+                        // exception is swallowed by the catch below, returning whatever was
+                        // collected.
+                        if (t2.Id == "productsTable")
+                        {
+                            foreach (HtmlNode t3 in t2.SelectNodes("tr"))
+                            {
+                                foreach (HtmlNode t4 in t3.SelectNodes("td"))
+                                {
+                                    HtmlNode t5 = t4.SelectSingleNode(".//div[1]");
+                                    // Cells without a class attribute throw here and end the whole
+                                    // scan, keeping only the results added so far.
+                                    if (t5 != null && t5.Attributes["class"].Value.Trim() == "productContainer")
+                                    {
+                                        count++;
+                                        HtmlNode t6 = t5.SelectSingleNode(".//div[1]//div[1]//a");
+                                        // The href is site-relative, so the host is prefixed to
+                                        // form the product URL.
+                                        IkeaRecord r = new IkeaRecord(Ikea.site + t6.Attributes["href"].Value.Trim());
+                                        if (r.isValid)
+                                        {
+                                            searchResults.Add(r);
+                                            if (_event != null) _event(r);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    //when the search returned just one item, the product display page returned 
+                    else
+                    {
+                        // The search URL itself is the product page, so it is passed as the record
+                        // address.
+                        IkeaRecord r = new IkeaRecord(Ikea.urlQuery + keys);
+                        if (r.isValid)
+                        {
+                            searchResults.Add(r);
+                            if (_event != null) _event(r);
+                        }
+                    }
+                }
+                else
+                {//general searching failed, this could be a category page
+                    // A null document falls back to a category path lookup; an empty path means no
+                    // result.
+                    string path = IkeaCategory.Path(keywords);
+                    if (path.Length > 0)
+                    {
+                        IkeaRecord r = new IkeaRecord(path);
+                        if (r.isValid)
+                        {
+                            searchResults.Add(r);
+                            if (_event != null) _event(r);
+                        }
+                    }
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+            }
+            // Never throws; on any failure the list holds only the records added before the error,
+            // possibly none.
+            return searchResults;
+        }
+    }
+
+    /// <summary>
+    /// Class:IkeaStock
+    /// Information on the current and forecasting stock quantity
+    /// </summary>
+    public class IkeaStock
+    {
+        string _ShopName = string.Empty;
+        string _ValidDate = string.Empty;
+        int _availableStock = 0;
+        Dictionary<string, int> _forcast = new Dictionary<string, int>();
+        //这里很明显的提示了，这里的buCode就是shop code, #define the business type
+        static Dictionary<int, string> _dic;
+        int _shopCode;
+
+        /// <summary>
+        /// Maps the buCode attribute of a shop node to the store name; unknown codes leave ShopName
+        /// empty.
+        /// </summary>
+        static IkeaStock()
+        {
+            _dic = new Dictionary<int, string>();
+            _dic.Add(448, "港北"); _dic.Add(887, "新三郷");
+            _dic.Add(486, "神戸"); _dic.Add(447, "船橋");
+            _dic.Add(496, "鶴浜"); _dic.Add(189, "福岡新宮");
+        }
+
+        public IkeaStock(System.Xml.XmlNode shop)
+        {
+            _shopCode = Convert.ToInt32(shop.Attributes["buCode"].Value);
+            if (_dic.ContainsKey(_shopCode)) _ShopName = _dic[_shopCode];
+            try
+            {
+                System.Xml.XmlNode t2 = null;
+                // Takes the first "stock" child; if none matches, t2 is the last child and the
+                // reads below normally fail into the catch.
+                for (int j = 0; j < shop.ChildNodes.Count; j++)
+                {
+                    t2 = shop.ChildNodes[j];
+                    if (t2.Name.Trim() == "stock") break;
+                }
+                _availableStock = Convert.ToInt32(t2.SelectSingleNode("availableStock").InnerText);
+                _ValidDate = t2.SelectSingleNode("validDate").InnerText;
+                System.Xml.XmlNode fNode = t2.SelectSingleNode("forecasts");
+                // A failure partway leaves the current stock and any forecasts read so far, with
+                // the rest at their defaults.
+                foreach (System.Xml.XmlNode fd in fNode)
+                {
+                    SetForcast(fd);
+                }
+            }
+            catch
+            {
+            }
+        }
+        private void SetForcast(System.Xml.XmlNode node)
+        {
+            string _vd = string.Empty;
+            int _as = 0;
+            try
+            {
+                _vd = node.SelectSingleNode("validDate").InnerText.Trim();
+                _as = Convert.ToInt32(node.SelectSingleNode("availableStock").InnerText.Trim());
+            }
+            catch
+            {
+            }
+            // Forecast entries with no date are dropped; a repeated date throws and is swallowed
+            // by the constructor's catch.
+            if (_vd != string.Empty) _forcast.Add(_vd, _as);
+        }
+
+        public string ShopName { get { return _ShopName; } }
+        public Dictionary<string, int> StockInfo
+        {
+            // Current stock comes first, keyed by its valid date, then the forecasts; if a
+            // forecast shares that date, ToDictionary throws.
+            get
+            {
+                Dictionary<string, int> _new = new Dictionary<string, int>();
+                _new.Add(_ValidDate, _availableStock);
+                return _new.Concat(_forcast).ToDictionary(e => e.Key, e => e.Value);
+            }
+        }
+    }
+}
