@@ -109,6 +109,11 @@ namespace Velnefen.Search
         /// Xml File Name.
         /// </summary>
         string Xml { get; }
+
+        /// <summary>
+        /// Whether a search job is running.
+        /// </summary>
+        SearchStatus Status { get; }
         #endregion
 
 

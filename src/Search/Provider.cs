@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Forms;
-using Velnefen.Search.HtmlParser;
+using HtmlAgilityPack;
 
 namespace Velnefen.Search
 {

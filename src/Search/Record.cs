@@ -4,7 +4,7 @@ using System.Linq;
 
 using System.IO;
 
-using Velnefen.Search.HtmlParser;
+using HtmlAgilityPack;
 using System.Xml;
 using System.Diagnostics;
 using System.Drawing;

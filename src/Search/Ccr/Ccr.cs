@@ -11,7 +11,7 @@ using System.Xml;
 using System.Threading.Tasks;
 
 using Velnefen.Search;
-using Velnefen.Search.HtmlParser;
+using HtmlAgilityPack;
 
 namespace Velnefen.Search.Ccr
 {
@@ -217,7 +217,7 @@ namespace Velnefen.Search.Ccr
                          {         
                              try
                              {
-                                 HtmlDocument doc = this.htmldoc.Get(Site + _Query, cat, _getPostArticle((page).ToString(), id), Encoding: "UTF-8", SkipProxy: true);
+                                 HtmlDocument doc = this.htmldoc.Get(Site + _Query, cat, _getPostArticle((page).ToString(), id), encoding: "UTF-8");
                                  if (doc == null || doc.DocumentNode == null)
                                      throw new Exception();
 
@@ -282,7 +282,7 @@ namespace Velnefen.Search.Ccr
             try
             {
 
-                HtmlDocument doc = this.htmldoc.Get(Site + _Query, cat, _getPostArticle((1).ToString(),id), Encoding:"UTF-8", SkipProxy: true);
+                HtmlDocument doc = this.htmldoc.Get(Site + _Query, cat, _getPostArticle((1).ToString(),id), encoding: "UTF-8");
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
 

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Velnefen.Search;
-using Velnefen.Search.HtmlParser;
-using Velnefen.Search.xTask;
+using HtmlAgilityPack;
 
 namespace Velnefen.Search.Ikea
 {

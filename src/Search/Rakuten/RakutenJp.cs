@@ -8,7 +8,8 @@ using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Windows.Forms;
-using Velnefen.Search.HtmlParser;
+using HtmlAgilityPack;
+using HtmlDocument = HtmlAgilityPack.HtmlDocument;
 using System.Threading.Tasks;
 
 namespace Velnefen.Search.Rakuten

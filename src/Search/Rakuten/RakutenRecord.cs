@@ -1,6 +1,6 @@
 using System;
 using Velnefen.Search;
-using Velnefen.Search.HtmlParser;
+using HtmlAgilityPack;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml;
 using System.Threading.Tasks;
-using Velnefen.Search.HtmlParser;
+using HtmlAgilityPack;
 using System.IO;
 using System.Diagnostics;
 

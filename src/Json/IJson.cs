@@ -1,0 +1,9 @@
+namespace Json
+{
+    /// <summary>
+    /// A JSON value: an object or an array.
+    /// </summary>
+    public interface IJson
+    {
+    }
+}
