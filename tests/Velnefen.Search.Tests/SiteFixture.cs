@@ -28,7 +28,8 @@ namespace Velnefen.Search.Tests
                 string.Format("\"{0}\" \"{1}\" {2}", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebStandIn.exe"), Pages, port))
             { UseShellExecute = false, RedirectStandardOutput = true });
             _server.StandardOutput.ReadLine();
-            _server.BeginOutputReadLine();
+            // The requests it logs go to a file, which shows what a failing test asked for.
+            new Thread(() => File.WriteAllText(Path.Combine(Path.GetTempPath(), "WebStandIn.log"), _server.StandardOutput.ReadToEnd())) { IsBackground = true }.Start();
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port + "/");
         }
 

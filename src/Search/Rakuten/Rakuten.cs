@@ -365,7 +365,7 @@ namespace Velnefen.Search.Rakuten
 			{
 				Debug.WriteLine(e.ToString());
 			}
-			ProgressChanged(100, null);
+			ProgressChanged(100.0, null);
 			return total;
 		}
 		

@@ -475,7 +475,7 @@ namespace Velnefen.Search.Wristwatch
                 Debug.WriteLine(Exc.ToString());
             }
 
-            base.ProgressChanged(100, null);
+            base.ProgressChanged(100.0, null);
             
             return retval;
         }
