@@ -31,6 +31,9 @@ namespace Velnefen.Search.Tests
             // The requests it logs go to a file, which shows what a failing test asked for.
             new Thread(() => File.WriteAllText(Path.Combine(Path.GetTempPath(), "WebStandIn.log"), _server.StandardOutput.ReadToEnd())) { IsBackground = true }.Start();
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port + "/");
+            // Through the proxy every site shares one connection pool, which the answers that the
+            // library leaves open (those of a type it does not read) would soon use up.
+            ServicePointManager.DefaultConnectionLimit = 64;
         }
 
         public void Dispose()
