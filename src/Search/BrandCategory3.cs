@@ -370,6 +370,9 @@ namespace Velnefen.Search
                                 {
                                     _search.GetProductDetails(ref rec);
                                 }
+                                _csv.Add(new string[] { rec.Uri, rec.Category, rec.Name, rec.Reserve[0],
+                                    rec.ImageLinks.ElementAtOrDefault(0), rec.ImageLinks.ElementAtOrDefault(1), rec.ImageLinks.ElementAtOrDefault(2),
+                                    rec.Description, rec.Reserve[1], rec.Price });
                             });
                         }
                         _csv.flush();

@@ -37,12 +37,13 @@ namespace Velnefen.Search
         /// </summary>
         public void UpdateTree(string tag)
         {
-            _myCategory = _search.Category(tag);
+            var categories = _search.Category(tag);
 
-            if (_myCategory == null || _myCategory.Count() == 0)
+            if (categories == null || categories.Count() == 0)
             {
                 return;
             }
+            _myCategory = categories;
 
             _selected.Clear();
             myTree.Nodes.Clear();
@@ -60,12 +61,13 @@ namespace Velnefen.Search
 
         public void UpdateSubTree(string tag)
         {
-            _myCategory = _search.SubCategory(tag);
+            var categories = _search.SubCategory(tag);
 
-            if (_myCategory == null || _myCategory.Count() == 0)
+            if (categories == null || categories.Count() == 0)
             {
                 return;
             }
+            _myCategory = categories;
 
             _selected.Clear();
             myTree.Nodes.Clear();

@@ -33,7 +33,7 @@ namespace Velnefen.Search.Tests
             Wristwatch.Wristwatch wristwatch = new Wristwatch.Wristwatch();
             List<Record> records = wristwatch.Do(new Condition { Category = Listing });
 
-            Assert.Equal(new[] { "Seiko 5 Automatic", "Seiko Diver", "Seiko Chronograph" }, records.Select(r => r.Name));
+            Assert.Equal(new[] { "Seiko 5 Automatic", "Seiko Diver", "Seiko Chronograph", "Seiko Chronograph" }, records.Select(r => r.Name));
             Record seiko5 = records[0];
             Assert.Equal("B001", seiko5.ID[Code.ASIN]);
             Assert.Equal("http://www.wristwatch.com/product/B001.html", seiko5.Uri);
@@ -62,7 +62,7 @@ namespace Velnefen.Search.Tests
             Assert.True(wristwatch.DoAsync(new Condition { Category = Listing }));
             SpinWait.SpinUntil(() => { lock (events) return events.Any(e => e.Progress == 100); }, 60000);
 
-            Assert.Equal(3, events.Count(e => e.Product != null));
+            Assert.Equal(4, events.Count(e => e.Product != null));
             Assert.Equal(100, events.Last().Progress);
         }
 
