@@ -14,6 +14,7 @@ namespace Velnefen.IO
         private readonly int _columnCount;
         private readonly List<string[]> _rows = new List<string[]>();
         private readonly object _lock = new object();
+        private bool _started = false;
 
         /// <summary>
         /// Every row is written with columnCount fields, padded with empty ones or cut. The callers
@@ -34,13 +35,14 @@ namespace Velnefen.IO
         }
 
         /// <summary>
-        /// Writes every row added so far to the file, replacing what it held.
+        /// Writes the rows added since the last flush: the first flush replaces what the file held,
+        /// later ones append, so the file holds every row added so far.
         /// </summary>
         public void flush()
         {
             lock (_lock)
             {
-                using (StreamWriter writer = new StreamWriter(_fileName, false, new UTF8Encoding(true)))
+                using (StreamWriter writer = new StreamWriter(_fileName, _started, new UTF8Encoding(true)))
                 {
                     foreach (string[] row in _rows)
                     {
@@ -48,6 +50,8 @@ namespace Velnefen.IO
                         writer.WriteLine(string.Join(",", fields.Select(Quote)));
                     }
                 }
+                _rows.Clear();
+                _started = true;
             }
         }
 

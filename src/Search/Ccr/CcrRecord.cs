@@ -38,13 +38,11 @@ namespace Velnefen.Search.Ccr
         /// </summary>
         public override bool GetBrief(HtmlNode node)
         {
-            HtmlNode article = node.SelectSingleNode(".//div[@class = \"g_article\"]");
-            if (article != null)
+            HtmlNodeCollection anchors = node.SelectNodes(".//div[@class = \"g_article\"]//a[@href]");
+            if (anchors != null)
             {
-                HtmlNode anchor = article.SelectSingleNode(".//a[@href]");
-                if (anchor != null)
-                    _link = new Uri(new Uri(Engine.Site), HtmlDoc.Decode(anchor.Attributes["href"].Value)).AbsoluteUri;
-                HtmlNode title = article.SelectNodes(".//a[@href]").FirstOrDefault(a => a.InnerText.Trim().Length > 0);
+                _link = new Uri(new Uri(Engine.Site), HtmlDoc.Decode(anchors[0].Attributes["href"].Value)).AbsoluteUri;
+                HtmlNode title = anchors.FirstOrDefault(a => a.InnerText.Trim().Length > 0);
                 if (title != null)
                     _name = HtmlDoc.Decode(title.InnerText).Trim();
             }
