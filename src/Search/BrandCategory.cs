@@ -221,6 +221,7 @@ namespace Velnefen.Search
       // 初期化
       worker.ReportProgress(0);
 
+      int index = 0;
       foreach (var pair in data)
       {
         // One CSV file per brand, named after the brand, starting with a header row.
@@ -237,7 +238,6 @@ namespace Velnefen.Search
           "商品説明文\u3000日本語",
           "商品価格"
         });
-        int index = 0;
 
         var categoryOptions = new ParallelOptions
         {

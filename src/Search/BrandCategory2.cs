@@ -328,6 +328,7 @@ namespace Velnefen.Search
             // Progress starts at zero before any file is opened, so listeners can reset their
             // display.
             worker.ReportProgress(0);
+            int index = 0;
             foreach (SiteCategory category2 in brands)
             {
                 // One file per brand, named from its "name" entry, starting with a header row
@@ -351,7 +352,6 @@ namespace Velnefen.Search
                 // The handler is attached for this brand only and detached after its parallel loop
                 // finishes, so rows from one brand never reach another brand's file.
                 this._search.OnProgressChanged += value;
-                int index = 0;
                 // Each brand's subcategories are fetched concurrently, at most eight at a time and
                 // at least one, so an empty subcategory list still yields a valid option.
                 Parallel.ForEach<SiteCategory>(category2.SubCategory, new ParallelOptions

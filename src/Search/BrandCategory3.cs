@@ -333,13 +333,13 @@ namespace Velnefen.Search
                 max += item.SubCategory.Count;
             }
             worker.ReportProgress(0);
+            int index = 0;
             foreach (SiteCategory pair in items)
             {
                 // Each brand writes its own file, named after the brand with ".csv" added, with
                 // the header row first.
                 Velnefen.IO.CSV _csv = new Velnefen.IO.CSV(pair["name"] + ".csv", 10, 0);
                 _csv.Add(new string[] { "商品ＵＲＬ", "商品カテゴリ", "商品名",  "商品名　日本語", "商品イメージ画像１", "商品イメージ画像２", "商品イメージ画像３", "商品説明文", "商品説明文　日本語", "商品価格" });
-                int index = 0;
                 // Subcategories of one brand run in parallel, at most 8 at once, or fewer when the
                 // brand has fewer subcategories.
                 Parallel.ForEach(pair.SubCategory, new ParallelOptions { MaxDegreeOfParallelism=Math.Min( pair.SubCategory.Count, 8 ) }, category =>
@@ -377,8 +377,7 @@ namespace Velnefen.Search
                         }
                         _csv.flush();
                     });
-                    // index is shared by the parallel bodies, so it is raised with Interlocked. It
-                    // is reset to zero for each brand.
+                    // index is shared by the parallel bodies, so it is raised with Interlocked.
                     Interlocked.Increment(ref index);
                     // The percentage is finished subcategories over max, which is the total across
                     // all brands passed in. For example, 15 of 30 gives 50.

@@ -91,8 +91,11 @@ namespace Velnefen.Search.Tests
             Assert.Equal(new[] { "Seiko 5 Automatic", "Seiko Chronograph", "Seiko Diver" }, fetched.Select(r => r.Name).OrderBy(n => n));
             Assert.Equal(100, progress.Last());
 
+            progress.Clear();
             Dictionary<string, string[]> all = Csv(done => { control.OnFetchAllCompleted += (s, e) => done(); control.FetchAll(); });
             Assert.Equal(new[] { "Casio.csv", "Seiko.csv" }, all.Keys.OrderBy(k => k));
+            // The finished categories of both brands count toward one total.
+            Assert.Equal(100, progress.Max());
             Assert.Single(all["Casio.csv"]);
             Assert.Equal("商品ＵＲＬ,商品カテゴリ,商品名,商品名\u3000日本語,商品イメージ画像１,商品イメージ画像２,商品イメージ画像３,商品説明文,商品説明文\u3000日本語,商品価格", all["Seiko.csv"][0]);
             Assert.Equal(5, all["Seiko.csv"].Length);
@@ -124,7 +127,10 @@ namespace Velnefen.Search.Tests
             Pump(() => fetched != null);
             Assert.Equal(new[] { "Brand Cable" }, fetched.Select(r => r.Name));
 
+            List<int> progress = new List<int>();
+            control.OnProgressChanged += (s, p) => progress.Add(p);
             Dictionary<string, string[]> all = Csv(done => { control.OnFetchAllCompleted += (s, e) => done(); control.FetchAll(); });
+            Assert.Equal(100, progress.Max());
             Assert.Equal(new[] { "Featured Code,Name,URL", "111222333444,Brand Cable,http://www.rakuten.com/prod/cable/1003.html" }, all["Electronics.csv"]);
             Assert.Equal(new[] { "Featured Code,Name,URL", "111222333444,Cheap Cable,http://www.rakuten.com/prod/cable/1003.html" }, all["Watches.csv"]);
 
@@ -164,7 +170,10 @@ namespace Velnefen.Search.Tests
             Assert.Equal("http://www.wristwatch.com/page/Casio/?style=digital", urls.Last());
             Assert.Equal(new[] { "Casio F-91W" }, fetched.Last().Select(r => r.Name));
 
+            List<int> progress = new List<int>();
+            control.OnProgressChanged += (s, p) => progress.Add(p);
             Dictionary<string, string[]> all = Csv(done => { control.OnFetchAllCompleted += (s, e) => done(); control.FetchAll(); });
+            Assert.Equal(100, progress.Max());
             Assert.Single(all["Casio.csv"]);
             Assert.Equal(5, all["Seiko.csv"].Length);
             Assert.Equal(new[] { "Casio.csv" }, Csv(done => { control.OnFetchAllCompleted += (s, e) => done(); control.FetchBranch(); }).Keys);
