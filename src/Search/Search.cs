@@ -386,11 +386,11 @@ namespace Velnefen.Search
 
 
             List<SiteCategory> l1 = new List<SiteCategory>();
-            // SubCategories is written only when main categories exist, so reading it assumes the
-            // same order.
-            xml.ReadToNextSibling("SubCategories");
+            // SubCategories is written only when main categories exist; where it is absent, none
+            // are read.
+            bool written = xml.ReadToNextSibling("SubCategories");
             xml.MoveToElement();
-            tt = int.Parse(xml.GetAttribute("Number"));
+            tt = written ? int.Parse(xml.GetAttribute("Number")) : 0;
             if (MainCategories.Count() > 0 && tt > 0)
             {
                 xml.ReadToFollowing("L0");
@@ -434,10 +434,8 @@ namespace Velnefen.Search
                         ser.Serialize(xml, x);
                     }
                 }
+                xml.WriteEndElement();
             }
-            // Closes SubCategories when written; otherwise it closes the root passed in by the
-            // serializer.
-            xml.WriteEndElement();
         }
 
         public void CategoryExportXml(string name)

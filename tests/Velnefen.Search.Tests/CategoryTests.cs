@@ -40,6 +40,10 @@ namespace Velnefen.Search.Tests
             Assert.Equal("Televisions", new Rakuten.RakutenJp(Saved).SubCategories[0].SubCategory.Single()["name"]);
             Assert.Empty(new Ccr.Ccr(Saved).SubCategories);
 
+            string none = Path.GetTempFileName();
+            new Ccr.Ccr().CategoryExportXml(none);
+            Assert.Empty(Read(none).MainCategories);
+
             Search imported = new Search();
             imported.CategoryImport(Saved);
             AssertMainTree(imported);
