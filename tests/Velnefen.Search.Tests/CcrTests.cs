@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Xml;
 using Xunit;
 
 namespace Velnefen.Search.Tests
@@ -93,12 +94,11 @@ namespace Velnefen.Search.Tests
         [Fact]
         public void ScrapListsTheChildrenBeforeTheCategory()
         {
-            SiteCategory parent = RakutenTests.Category("http://www.ccr.com.tw/V3/Goods/List.php?i=11");
-            SiteCategory child = new SiteCategory(parent.OwnerDocument, "L2");
-            child["url"] = Listing;
-            parent.AppendChild(child);
+            // A category read back from the category XML, whose children are plain elements.
+            XmlDocument xml = new XmlDocument();
+            xml.LoadXml("<L1 url=\"http://www.ccr.com.tw/V3/Goods/List.php?i=11\"><L2 url=\"" + Listing + "\" /></L1>");
 
-            List<Record> records = new Ccr.Ccr().Scrap(parent);
+            List<Record> records = new Ccr.Ccr().Scrap(new SiteCategory(xml.DocumentElement));
             Assert.Equal(4, records.Count);
             Assert.Equal("依然范特西", records.Last().Name);
         }

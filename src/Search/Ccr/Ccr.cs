@@ -351,7 +351,7 @@ namespace Velnefen.Search.Ccr
             List<Record> temp = new List<Record>();
             if (category.SubCategory.Count > 0)
             {
-                foreach (SiteCategory subCategory in category)
+                foreach (SiteCategory subCategory in category.SubCategory)
                 {
                     Trace.WriteLine(subCategory["url"], subCategory["name"]);
                     temp.AddRange(Scrap(subCategory));
