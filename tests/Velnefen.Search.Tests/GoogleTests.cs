@@ -13,6 +13,8 @@ namespace Velnefen.Search.Tests
             Google google = new Google();
             Assert.Equal("Good morning。", google.TranslateText("Good morning", "en", "ja"));
             Assert.Equal("Line one.\nLine two.", google.TranslateArticle("Line one.\nLine two.", "en", "ja", "UTF-8"));
+            Assert.Equal("Hoses & Reels #2。", google.TranslateText("Hoses & Reels #2", "en", "ja"));
+            Assert.Equal("Tom & Jerry <3", google.TranslateArticle("Tom & Jerry <3", "en", "ja", "UTF-8"));
         }
 
         [Fact]

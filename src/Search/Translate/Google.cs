@@ -133,7 +133,7 @@ namespace Velnefen.Search.Translate
                 foreach (string i2 in GetShortSentences(i1))
                 {
                     string url = string.Format(@"http://translate.google.co.jp/translate_a/t?client=t&text={0}&hl={2}&sl={1}&tl={2}&ie=UTF-8&oe=UTF-8&multires=1&otf=1&ssel=0&tsel=0&sc=1",
-                        i2, from, to);
+                        Uri.EscapeDataString(i2), from, to);
                     //&sl은 語言, &tl은 目標語言, gb2312 = GB2312-80,utf8
                     string src = html.GetJavascript(url, encoding);
                     // Keeps only the first nested-array block that is followed by the source
@@ -212,7 +212,7 @@ namespace Velnefen.Search.Translate
             if (doc != null && doc.DocumentNode != null && doc.DocumentNode.SelectSingleNode(".//pre") != null)
             {
                 HtmlNode t1 = doc.DocumentNode.SelectSingleNode(".//pre");
-                return t1.InnerText;
+                return HtmlDoc.Decode(t1.InnerText);
             }
             return string.Empty;
         }
