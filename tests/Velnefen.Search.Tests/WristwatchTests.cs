@@ -60,6 +60,7 @@ namespace Velnefen.Search.Tests
             wristwatch.OnProgressChanged += (s, e) => { lock (events) events.Add((SearchEventArgs)e); };
 
             Assert.True(wristwatch.DoAsync(new Condition { Category = Listing }));
+            Assert.False(wristwatch.DoAsync(new Condition { Category = Listing }));
             SpinWait.SpinUntil(() => { lock (events) return events.Any(e => e.Progress == 100); }, 60000);
 
             Assert.Equal(4, events.Count(e => e.Product != null));

@@ -321,12 +321,12 @@ namespace Velnefen.Search.Ccr
             if (Status.Value != SearchStats.Idle)
                 return false;
 
+            // Status is set to Busy before the task starts, so a second call made at once is
+            // refused.
+            Status.Value = SearchStats.Busy;
             temp.Clear();
             Task.Factory.StartNew(() =>
             {
-                // Status is set to Busy inside the task, so a second call made before the task
-                // starts can also see Idle.
-                Status.Value = SearchStats.Busy;
                 String category = cond.Category;
                 _GetProductListUrl(category, ref this.temp);
                 Status.Value = SearchStats.Idle;

@@ -110,18 +110,18 @@ namespace Velnefen.Search.Rakuten
 		/// <returns>Started or not</returns>
 		public override bool DoAsync(Condition cond)
 		{
-			// Refuses to start while a search is already running. The status is set to Busy only
-			// inside the task, so two calls made close together can both pass this check.
+			// Refuses to start while a search is already running. The status is set to Busy before
+			// the task starts, so a second call made at once is refused.
 			if (Status.Value == SearchStats.Busy)
 			{
 				return false;
 			}
+			Status.Value = SearchStats.Busy;
 			NewRequst();
 			this.temp.Clear();
 			
 			Task.Factory.StartNew(() =>
 			                      {
-			                      	Status.Value = SearchStats.Busy;
 			                      	string cat = cond.Category;
 			                      	Debug.WriteLine(cat);
 			                      	ProgressChanged(0);

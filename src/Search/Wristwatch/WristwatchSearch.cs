@@ -140,10 +140,9 @@ namespace Velnefen.Search.Wristwatch
                     CategoryExportXml(Xml);
                 }
             }
-            catch { }
+            catch { return false; }
 
-            // Any failure above is swallowed, so this method returns true even when no categories
-            // were loaded.
+            // A failure above returns false, with no categories loaded.
             return true;
         }
 
@@ -538,16 +537,15 @@ namespace Velnefen.Search.Wristwatch
             // without starting.
             if (this.Status.Value == SearchStats.Busy) return false;
 
+            // Status turns Busy before the task starts, so a second call made at once is refused.
+            this.Status.Value = SearchStats.Busy;   // Busyな状態
+
             // refresh result
             temp.Clear();
 
             //Go!
             Task.Factory.StartNew(() =>
             {
-                // Status turns Busy inside the task, so it is set on the worker thread after
-                // DoAsync has returned.
-                this.Status.Value = SearchStats.Busy;   // Busyな状態
-
                 string url = cond.Category;
 
                 //_GetProductListUrlのasync版
