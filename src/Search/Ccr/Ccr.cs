@@ -200,15 +200,15 @@ namespace Velnefen.Search.Ccr
             List<Record> list = new List<Record>();
             object myLock = new object();
 
-            var startingIndex = 0;
-            var endingIndex = _SearchResultPageNum;
+            var startingIndex = 1;
+            var endingIndex = _SearchResultPageNum + 1;
             ParallelOptions po = new ParallelOptions();
             // If the page count is zero, Math.Min gives zero and ParallelOptions rejects it with
             // an exception, so callers must set a positive page count first.
             po.MaxDegreeOfParallelism = Math.Min(8, _SearchResultPageNum);
 
-            // Pages run from 0 up to, but not including, _SearchResultPageNum. With a page count
-            // of 5, pages 0 to 4 are requested.
+            // Pages run from 1 up to and including _SearchResultPageNum. With a page count of 5,
+            // pages 1 to 5 are requested.
             Parallel.For(startingIndex,
                          endingIndex,
                          po,
