@@ -154,10 +154,10 @@ namespace Velnefen.Search
 
     private event EventHandler FetchAllCompletedEvent;
 
-    protected void FetchAllCompleted(System.Collections.Generic.List<Record> data)
+    protected void FetchAllCompleted(System.Collections.Generic.List<Record> data, string error = "")
     {
       if (FetchAllCompletedEvent != null)
-        FetchAllCompletedEvent(this, new SearchEventArgs { DataSet = data });
+        FetchAllCompletedEvent(this, new SearchEventArgs { DataSet = data, ErrMsg = error });
     }
 
     // Delegate for SelectedChanged events

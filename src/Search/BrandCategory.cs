@@ -101,12 +101,12 @@ namespace Velnefen.Search
       this.Category.Items.Clear();
       if (category != null && category.SubCategory.Count > 0)
       {
-        // Length of the longest category name, in characters.
-        int max = 0;
+        // Width of the longest category name, in pixels, and never less than the box itself.
+        int max = this.Category.Width;
         foreach (SiteCategory item in category.SubCategory)
         {
           this.Category.Items.Add(item["name"]);
-          max = max > item["name"].Length ? max : item["name"].Length;
+          max = Math.Max(max, System.Windows.Forms.TextRenderer.MeasureText(item["name"], this.Category.Font).Width);
         }
         // This raises Category_SelectedIndexChanged, so listeners get the first category's URL
         // right away.
@@ -128,7 +128,8 @@ namespace Velnefen.Search
     public void FetchSelectedBrandCategory()
     {
       SiteCategory category = data[this.Brand.SelectedIndex];
-      // These handlers are added on every call and removed only when progress reaches 100.
+      // These handlers are added on every call and removed when progress reaches 100, or at once
+      // when the search refuses the request.
       _search.OnProgressChanged += new EventHandler(search_OnProgressChanged);
       _search.Status.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(Status_PropertyChanged);
 
@@ -139,6 +140,11 @@ namespace Velnefen.Search
       {
         // Earlier results are dropped only when the search accepted the request.
         _list.Clear();
+      }
+      else
+      {
+        _search.OnProgressChanged -= new EventHandler(search_OnProgressChanged);
+        _search.Status.PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(Status_PropertyChanged);
       }
     }
 
@@ -301,8 +307,8 @@ namespace Velnefen.Search
 
     private void WorkerFetchAll_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
     {
-      // The completion event always carries an empty list.
-      FetchAllCompleted(new System.Collections.Generic.List<Record>());
+      // The completion event always carries an empty list, and the worker's error, if any.
+      FetchAllCompleted(new System.Collections.Generic.List<Record>(), e.Error == null ? string.Empty : e.Error.GetBaseException().Message);
     }
   }
 }

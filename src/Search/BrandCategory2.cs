@@ -165,7 +165,8 @@ namespace Velnefen.Search
         {
             SiteCategory category = this.data[this.Brand.SelectedIndex];
             // Both handlers are attached per fetch and detached in search_OnProgressChanged when
-            // progress reaches 100, so each completed fetch leaves none behind.
+            // progress reaches 100, or at once when the search refuses the request, so each fetch
+            // leaves none behind.
             this._search.OnProgressChanged += new EventHandler(this.search_OnProgressChanged);
             this._search.Status.PropertyChanged += new PropertyChangedEventHandler(this.Status_PropertyChanged);
             if (this._search.DoAsync(new Condition
@@ -177,15 +178,21 @@ namespace Velnefen.Search
                 // search has actually started.
                 this._list.Clear();
             }
+            else
+            {
+                this._search.OnProgressChanged -= new EventHandler(this.search_OnProgressChanged);
+                this._search.Status.PropertyChanged -= new PropertyChangedEventHandler(this.Status_PropertyChanged);
+            }
         }
 
-        protected void FetchAllCompleted(List<Record> data)
+        protected void FetchAllCompleted(List<Record> data, string error = "")
         {
             if (this.FetchAllCompletedEvent != null)
             {
                 this.FetchAllCompletedEvent(this, new SearchEventArgs()
                 {
-                    DataSet = data
+                    DataSet = data,
+                    ErrMsg = error
                 });
             }
         }
@@ -350,8 +357,10 @@ namespace Velnefen.Search
                     }
                 };
                 // The handler is attached for this brand only and detached after its parallel loop
-                // finishes, so rows from one brand never reach another brand's file.
+                // finishes or fails, so rows from one brand never reach another brand's file.
                 this._search.OnProgressChanged += value;
+                try
+                {
                 // Each brand's subcategories are fetched concurrently, at most eight at a time and
                 // at least one, so an empty subcategory list still yields a valid option.
                 Parallel.ForEach<SiteCategory>(category2.SubCategory, new ParallelOptions
@@ -406,7 +415,11 @@ namespace Velnefen.Search
                     Interlocked.Increment(ref index);
                     worker.ReportProgress((int)((100.0 * index) / ((double)max)));
                 });
+                }
+                finally
+                {
                 this._search.OnProgressChanged -= value;
+                }
             }
         }
 
@@ -418,8 +431,8 @@ namespace Velnefen.Search
         private void WorkerFetchAll_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // The completion event always carries an empty list, because the records have already
-            // gone to the per-brand files.
-            this.FetchAllCompleted(new List<Record>());
+            // gone to the per-brand files, and the worker's error, if any.
+            this.FetchAllCompleted(new List<Record>(), e.Error == null ? string.Empty : e.Error.GetBaseException().Message);
         }
 
         public delegate void ProgressChangedEventHandler(object sender, int percentage);

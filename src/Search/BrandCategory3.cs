@@ -24,9 +24,9 @@ namespace Velnefen.Search
             if (OnFetchCompleted != null) OnFetchCompleted(this, new SearchEventArgs() { DataSet = data });
         }
         public event EventHandler OnFetchAllCompleted;
-        protected void FetchAllCompleted(List<Record> data)
+        protected void FetchAllCompleted(List<Record> data, string error = "")
         {
-            if (OnFetchAllCompleted != null) OnFetchAllCompleted(this, new SearchEventArgs() { DataSet = data });
+            if (OnFetchAllCompleted != null) OnFetchAllCompleted(this, new SearchEventArgs() { DataSet = data, ErrMsg = error });
         }
         public delegate void SelectedChangedEventHandler(object sender, BrandCategoryChangedEventArg e);
         public event SelectedChangedEventHandler OnSelectedChanged;
@@ -163,13 +163,13 @@ namespace Velnefen.Search
             Category2.Items.Clear();
             if (category != null && category.SubCategory.Count > 0)
             {
-                int dropDownWidth = 0;
+                int dropDownWidth = Category2.Width;
                 foreach (SiteCategory item in category.SubCategory)
                 {
                     Category2.Items.Add(item["name"]);
-                    // The drop-down width is taken from the longest name's character count, not
-                    // from measured pixels. A 12-character name gives a width of 12.
-                    dropDownWidth = dropDownWidth > item["name"].Length ? dropDownWidth : item["name"].Length;
+                    // The drop-down is as wide as the longest name in pixels, and never narrower
+                    // than the box.
+                    dropDownWidth = Math.Max(dropDownWidth, TextRenderer.MeasureText(item["name"], Category2.Font).Width);
                 }
                 Category2.DropDownWidth = dropDownWidth;
             }
@@ -341,8 +341,8 @@ namespace Velnefen.Search
                 Velnefen.IO.CSV _csv = new Velnefen.IO.CSV(pair["name"] + ".csv", 10, 0);
                 _csv.Add(new string[] { "商品ＵＲＬ", "商品カテゴリ", "商品名",  "商品名　日本語", "商品イメージ画像１", "商品イメージ画像２", "商品イメージ画像３", "商品説明文", "商品説明文　日本語", "商品価格" });
                 // Subcategories of one brand run in parallel, at most 8 at once, or fewer when the
-                // brand has fewer subcategories.
-                Parallel.ForEach(pair.SubCategory, new ParallelOptions { MaxDegreeOfParallelism=Math.Min( pair.SubCategory.Count, 8 ) }, category =>
+                // brand has fewer subcategories, and at least one.
+                Parallel.ForEach(pair.SubCategory, new ParallelOptions { MaxDegreeOfParallelism=Math.Max(1, Math.Min( pair.SubCategory.Count, 8 )) }, category =>
                 {
                     List<string> urls = new List<string>();
                     // A subcategory that has its own children is searched through each child's
@@ -403,7 +403,7 @@ namespace Velnefen.Search
         private void WorkerFetchAll_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // ダミーを保存で最後を知らせる
-            FetchAllCompleted(new List<Record>());
+            FetchAllCompleted(new List<Record>(), e.Error == null ? string.Empty : e.Error.GetBaseException().Message);
         }
 
         List<Record> _list = new List<Record>();

@@ -46,12 +46,15 @@ namespace Velnefen.Search.Tests
 
         /// <summary>
         /// Runs fetch in a new working folder and gives the CSV files it wrote, each as its lines.
+        /// The taken names stand there as folders, so no file of that name can be written.
         /// </summary>
-        private static Dictionary<string, string[]> Csv(Action<Action> fetch)
+        private static Dictionary<string, string[]> Csv(Action<Action> fetch, params string[] taken)
         {
             string cwd = Environment.CurrentDirectory;
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(dir);
+            foreach (string name in taken)
+                Directory.CreateDirectory(Path.Combine(dir, name));
             try
             {
                 Environment.CurrentDirectory = dir;
@@ -102,6 +105,11 @@ namespace Velnefen.Search.Tests
             Assert.Contains("http://www.wristwatch.com/product/B001.html,,Seiko 5 Automatic,Seiko 5 Automatic。,http://img.wristwatch.com/snk809-1.jpg,http://img.wristwatch.com/snk809-2.jpg,,A classic automatic watch.,A classic automatic watch。,$99.00", all["Seiko.csv"]);
 
             Assert.Equal(new[] { "Seiko.csv" }, Csv(done => { control.OnFetchAllCompleted += (s, e) => done(); control.FetchBranch(); }).Keys);
+
+            // A file that cannot be written ends the fetch with its error.
+            SearchEventArgs ended = null;
+            Csv(done => { control.OnFetchAllCompleted += (s, e) => { ended = (SearchEventArgs)e; done(); }; control.FetchBranch(); }, "Seiko.csv");
+            Assert.True(ended.Error);
         }
 
         [Fact]
@@ -123,6 +131,8 @@ namespace Velnefen.Search.Tests
 
             List<Record> fetched = null;
             control.OnFetchCompleted += (s, e) => fetched = ((SearchEventArgs)e).DataSet;
+            control.FetchSelectedBrandCategory();
+            // Refused while the first runs, the second call leaves no handler behind.
             control.FetchSelectedBrandCategory();
             Pump(() => fetched != null);
             Assert.Equal(new[] { "Brand Cable" }, fetched.Select(r => r.Name));
@@ -149,7 +159,10 @@ namespace Velnefen.Search.Tests
             control.OnSelectedChanged += (s, e) => urls.Add(e.Url);
             control.OnFetchCompleted += (s, e) => fetched.Add(((SearchEventArgs)e).DataSet.ToList());
 
-            control.Data = wristwatch.MainCategories;
+            // A brand with no categories, as the caller may give.
+            SiteCategory timex = new SiteCategory(new XmlDocument(), "L0");
+            timex["name"] = "Timex";
+            control.Data = wristwatch.MainCategories.Concat(new[] { timex }).ToArray();
             Pump(() => fetched.Count == 1 && wristwatch.Status.Value == SearchStats.Idle);
             Assert.Equal("http://www.wristwatch.com/page/Casio/", urls.Single());
             Assert.True(control.isFixed);
@@ -172,11 +185,16 @@ namespace Velnefen.Search.Tests
 
             List<int> progress = new List<int>();
             control.OnProgressChanged += (s, p) => progress.Add(p);
-            Dictionary<string, string[]> all = Csv(done => { control.OnFetchAllCompleted += (s, e) => done(); control.FetchAll(); });
+            SearchEventArgs ended = null;
+            Dictionary<string, string[]> all = Csv(done => { control.OnFetchAllCompleted += (s, e) => { ended = (SearchEventArgs)e; done(); }; control.FetchAll(); });
+            Assert.False(ended.Error);
             Assert.Equal(100, progress.Max());
             Assert.Single(all["Casio.csv"]);
             Assert.Equal(5, all["Seiko.csv"].Length);
             Assert.Equal(new[] { "Casio.csv" }, Csv(done => { control.OnFetchAllCompleted += (s, e) => done(); control.FetchBranch(); }).Keys);
+
+            Csv(done => { control.OnFetchAllCompleted += (s, e) => { ended = (SearchEventArgs)e; done(); }; control.FetchBranch(); }, "Casio.csv");
+            Assert.True(ended.Error);
         }
 
         [Fact]
