@@ -99,6 +99,10 @@ namespace Velnefen.Search.Tests
             // 0-8 holds 1500: 0-4 (700) is kept, 4-8 (1450) splits into 4-6, kept at 3 dollars
             // wide though over 1400, and 6-8, which holds nothing.
             Assert.Equal(new[] { "Cheap Cable", "Middle Cable" }, records.Select(r => r.Name).OrderBy(n => n));
+
+            // 0-16 splits into eight ranges 2 dollars wide, more than the four workers, and each
+            // range's record counts.
+            Assert.Equal(8, new Rakuten.Rakuten().Do(new Condition { Category = "http://www.rakuten.com/SR/SearchResults.aspx?&sid=101&tcid=98" }).Count);
         }
 
         [Fact]

@@ -341,7 +341,7 @@ namespace Velnefen.Search.Rakuten
 				            () => new List<Record>(),
                                 (plist, loopState, n, t) =>
                                 {
-                                    t = _GetProductListUrlSub(plist);
+                                    t.AddRange(_GetProductListUrlSub(plist));
 
                                     Trace.WriteLine(string.Format("[Result:{0}]{1}", t.Count, plist));
 
