@@ -56,6 +56,8 @@ namespace Velnefen.Search.Tests
             IDictionary<string, string> info;
             seiko.GetExtendedInfo(out info);
             Assert.Equal("1000w1", info["Featured Code"]);
+            // A price paragraph with no link gives its own text.
+            Assert.Equal("5,000", records.Single(r => r.Name == "カシオ腕時計").Price);
         }
     }
 }

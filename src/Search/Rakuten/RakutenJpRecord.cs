@@ -47,8 +47,8 @@ namespace Velnefen.Search.Rakuten
                 {
                     anchorProduct = nobrief2.SelectSingleNode(".//a[@href]");
                     // Strips the yen sign so only the number remains; a price paragraph with no
-                    // link would throw here.
-                    _price = HtmlDoc.Decode(anchorProduct.InnerText).Replace("円", "").Trim();
+                    // link gives its own text.
+                    _price = HtmlDoc.Decode((anchorProduct ?? nobrief2).InnerText).Replace("円", "").Trim();
                 }
                 // Translates whatever Name holds, so an item with no product link gets a
                 // translation of the previous or empty name.
