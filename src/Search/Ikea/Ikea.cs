@@ -66,8 +66,8 @@ namespace Velnefen.Search.Ikea
         private static int count = 0;
         public static List<IkeaRecord> Search(string keywords)
         {
-            // Spaces become '+' for the query string; no other characters are escaped.
-            string keys = keywords.Replace(" ", "+");
+            // Spaces become '+' for the query string, and the other reserved characters are escaped.
+            string keys = System.Web.HttpUtility.UrlEncode(keywords);
             HtmlDoc html = new HtmlDoc();
             HtmlDocument doc = html.Get(Ikea.urlQuery + keys);
             List<IkeaRecord> searchResults = new List<IkeaRecord>();
@@ -96,9 +96,8 @@ namespace Velnefen.Search.Ikea
                                 foreach (HtmlNode t4 in t3.SelectNodes("td"))
                                 {
                                     HtmlNode t5 = t4.SelectSingleNode(".//div[1]");
-                                    // Cells without a class attribute throw here and end the whole
-                                    // scan, keeping only the results added so far.
-                                    if (t5 != null && t5.Attributes["class"].Value.Trim() == "productContainer")
+                                    // Cells without a class attribute are passed over.
+                                    if (t5 != null && t5.GetAttributeValue("class", "").Trim() == "productContainer")
                                     {
                                         count++;
                                         HtmlNode t6 = t5.SelectSingleNode(".//div[1]//div[1]//a");
@@ -108,7 +107,7 @@ namespace Velnefen.Search.Ikea
                                         if (r.isValid)
                                         {
                                             searchResults.Add(r);
-                                            if (_event != null) _event(r);
+                                            _event?.Invoke(r);
                                         }
                                     }
                                 }
@@ -124,7 +123,7 @@ namespace Velnefen.Search.Ikea
                         if (r.isValid)
                         {
                             searchResults.Add(r);
-                            if (_event != null) _event(r);
+                            _event?.Invoke(r);
                         }
                     }
                 }
@@ -139,7 +138,7 @@ namespace Velnefen.Search.Ikea
                         if (r.isValid)
                         {
                             searchResults.Add(r);
-                            if (_event != null) _event(r);
+                            _event?.Invoke(r);
                         }
                     }
                 }
