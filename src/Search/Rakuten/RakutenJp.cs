@@ -69,8 +69,9 @@ namespace Velnefen.Search.Rakuten
 					HtmlNode parentTd = divImg.ParentNode.ParentNode;
 					var _aImgs = parentTd.SelectNodes(".//a/img[@alt != \"\"]");
 
-					// Degree is capped at the number of links; a zero cap would make
-					// ParallelOptions throw, which the outer catch would log.
+					// Degree is capped at the number of links; a heading with no links is kept
+					// with no children.
+					if (_aImgs != null)
 					System.Threading.Tasks.Parallel.ForEach(_aImgs, new ParallelOptions{MaxDegreeOfParallelism = Math.Min(MaxDegreeOfParallelism, _aImgs.Count)}, (HtmlNode _img) => {
 						SiteCategory cat2 = new SiteCategory(_CategoryNodeDoc, "L1");
 						cat2["name"] = _img.Attributes["alt"].Value;
@@ -84,9 +85,9 @@ namespace Velnefen.Search.Rakuten
 								percentage += delta / _aImgs.Count / _divImgs.Count(); ProgressChanged(percentage);
 								}
 							});
-						// Children are appended from several threads, so their order depends on
-						// timing; the result is sorted afterwards only at the top level.
-						cat1.AppendChild(cat2);
+						// Children are appended from several threads, one at a time, so their order
+						// depends on timing; the result is sorted afterwards only at the top level.
+						lock (cat1) cat1.AppendChild(cat2);
 						});
 					category.Add(cat1);
 				}
@@ -150,8 +151,12 @@ namespace Velnefen.Search.Rakuten
 							// null, so a null report raises an error in the worker and not in the
 							// caller.
 							_LoadSubCategory(cat, 3, 4, delta =>{ report(delta / lis.Count()); } );
-                            list.Add(cat);
-                            category.AppendChild(cat);
+                            // Workers add one at a time, under the list's lock.
+                            lock (list)
+                            {
+                                list.Add(cat);
+                                category.AppendChild(cat);
+                            }
                         }
                     });
             }
@@ -224,8 +229,11 @@ namespace Velnefen.Search.Rakuten
 								}
 								else text = text.Replace("（⇒）", "");
 								cat["name"] = text;
-								list.Add(cat);
-								category.AppendChild(cat);
+								lock (list)
+								{
+									list.Add(cat);
+									category.AppendChild(cat);
+								}
 								if (report != null) report(100d / lis.Count());
 							}
 							catch (Exception e){ Debug.WriteLine(e.ToString()); }
@@ -236,8 +244,7 @@ namespace Velnefen.Search.Rakuten
                 }
             }
             catch (Exception e){ Debug.WriteLine(e.ToString()); }
-            // Removes null entries that can appear when several workers add to the list at the
-            // same time.
+            // Removes null entries; the workers add under the list's lock, so none are expected.
             for (int i = 0; i < list.Count; ) { if (list[i] == null) list.RemoveAt(i); else i++; }
 			list.Sort(CompareByCategoryName);
             return list;
@@ -268,7 +275,7 @@ namespace Velnefen.Search.Rakuten
 				{
 					// Only direct li children are read here; each found category gets one more
 					// level through the overload that takes a category.
-					var lis = ul.SelectNodes("./li").Cast<HtmlNode>();
+					var lis = ul.SelectNodes("./li");
 					if (lis != null && lis.Count() > 0)
 					System.Threading.Tasks.Parallel.ForEach(lis,
 							new ParallelOptions { MaxDegreeOfParallelism = Math.Min(MaxDegreeOfParallelism, lis.Count()) },
@@ -290,7 +297,7 @@ namespace Velnefen.Search.Rakuten
 								cat["name"] = text.Trim();
 								IEnumerable<SiteCategory> childs = _LoadSubCategory(cat, level + 1, max);
 								foreach (SiteCategory child in childs) cat.AppendChild(child);
-								list.Add(cat);
+								lock (list) list.Add(cat);
 								if (report != null) report(100d / lis.Count());
 							}
 						}
@@ -318,9 +325,9 @@ namespace Velnefen.Search.Rakuten
 		/// <param name="report"></param>
         /// <returns></returns>
 		public override IEnumerable<SiteCategory> Division(string keywords, Action<double> report){
-			// Spaces become "+" for the query string; no other encoding is applied to the
-			// keywords.
-			string url = string.Format(_Query, keywords.Replace(" ", "+"));
+			// Spaces become "+" for the query string, and the other reserved characters are
+			// escaped.
+			string url = string.Format(_Query, HttpUtility.UrlEncode(keywords));
 			// Starts at level 0 with max 2, so the search result categories and one level of
 			// children are loaded.
 			return _LoadSubCategory(url, 0, 2, report);
