@@ -700,7 +700,7 @@ namespace Velnefen.Search.Rakuten
 			cnt = name = id = string.Empty;
 			if (namemat.Success && idmat.Success && cntmat.Success)
 			{
-				string[] s_name = namemat.Value.Trim('\"').Split(':');
+				string[] s_name = namemat.Value.Trim('\"').Split(new char[] { ':' }, 2);
 				string[] s_id = idmat.Value.Trim('\"').Split(':');
 				string[] s_cnt = cntmat.Value.Trim('\"').Split(':');
 				id = s_id[1].Trim('\"');
@@ -719,10 +719,8 @@ namespace Velnefen.Search.Rakuten
 		/// <returns></returns>
 		private IEnumerable<SiteCategory> _ParseSubCategory(string url, string body, int level)
 		{
-			// The fixed array holds at most 100 categories per level; a 101st would throw. Unused
-			// slots are filtered out on return.
-			SiteCategory[] _list = new SiteCategory[100];
-			int _count = 0;
+			// The list holds every category of this level.
+			List<SiteCategory> _list = new List<SiteCategory>();
 			
 			//{"id":307, "name":"キッチン・食器・調理器具・収納", "count":4739"expanded":1, "children":[
 			Regex reg = new Regex("\\{\"id\":[0-9]*, \"name\":\"[^\"]*\", \"count\":[0-9]*[\\},]");
@@ -788,7 +786,7 @@ namespace Velnefen.Search.Rakuten
 					{
 						category.AppendChild(subCat2);
 					}
-					_list[_count++] = category;
+					_list.Add(category);
 					// The parsed child array is removed from the body, so its inner chips fail the
 					// Contains check at the top of the loop and are not added again at this level.
 					body = body.Replace(suburl, "");
@@ -806,7 +804,7 @@ namespace Velnefen.Search.Rakuten
 					category["url"] = url + "&tcid=" + id;
 					category["id"] = id;
 					category["count"] = cnt.ToString();
-					_list[_count++] = category;
+					_list.Add(category);
 				}
 				else
 				{
@@ -828,7 +826,7 @@ namespace Velnefen.Search.Rakuten
 		{
 			NewRequst();
 			var sets = new List<SiteCategory>();
-			string url = string.Format("{0}{1}", _Query, keywords.Replace (" ", "+"));
+			string url = string.Format("{0}{1}", _Query, System.Web.HttpUtility.UrlEncode(keywords));
 			var over = _LoadSubCategory(url,0);
 				foreach (var cat in over)
 				{
