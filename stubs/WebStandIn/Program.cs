@@ -9,7 +9,7 @@
 // or 302 to redirect to the address given as FILE; gzip sends the file gzip-encoded. Lines
 // starting with # are comments. What no line names gets 404. The translator's two addresses get
 // an answer computed from the request: translate_a/t echoes its text, translate_f puts the
-// uploaded file's text in a <pre>.
+// uploaded file's text in a <pre>, in the charset of the form's "ie" field.
 //
 //   mono WebStandIn.exe <pages-folder> [port]
 using System;
@@ -107,11 +107,15 @@ namespace WebStandIn
             }
             if (uri.Host == "translate.googleusercontent.com" && uri.AbsolutePath == "/translate_f")
             {
-                string form = Encoding.UTF8.GetString(body);
+                // A character a byte, so that places in the text are places in the body; the file
+                // is read, and the answer written, in the charset the "ie" field names.
+                string form = Encoding.GetEncoding(28591).GetString(body);
+                int ie = form.IndexOf("\r\n\r\n", form.IndexOf("name=\"ie\"")) + 4;
+                Encoding charset = Encoding.GetEncoding(form.Substring(ie, form.IndexOf("\r\n", ie) - ie));
                 int start = form.IndexOf("\r\n\r\n", form.IndexOf("filename=")) + 4;
                 int end = form.LastIndexOf("\r\n--");
-                Send(context, "text/html; charset=UTF-8", Encoding.UTF8.GetBytes(
-                    "<html><body><pre>" + HttpUtility.HtmlEncode(form.Substring(start, end - start)) + "</pre></body></html>"), false);
+                Send(context, "text/html; charset=" + charset.WebName, charset.GetBytes(
+                    "<html><body><pre>" + HttpUtility.HtmlEncode(charset.GetString(body, start, end - start)) + "</pre></body></html>"), false);
                 return;
             }
 

@@ -15,6 +15,7 @@ namespace Velnefen.Search.Tests
             Assert.Equal("Line one.\nLine two.", google.TranslateArticle("Line one.\nLine two.", "en", "ja", "UTF-8"));
             Assert.Equal("Hoses & Reels #2。", google.TranslateText("Hoses & Reels #2", "en", "ja"));
             Assert.Equal("Tom & Jerry <3", google.TranslateArticle("Tom & Jerry <3", "en", "ja", "UTF-8"));
+            Assert.Equal("日本語の記事", google.TranslateArticle("日本語の記事", "ja", "en", "Shift_JIS"));
         }
 
         [Fact]

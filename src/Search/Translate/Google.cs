@@ -77,7 +77,7 @@ namespace Velnefen.Search.Translate
                 byte[] headBytes = Encoding.UTF8.GetBytes(postHeader);
                 byte[] bBytes = Encoding.UTF8.GetBytes(s);
                 byte[] textBytes = null;
-                using (Stream stream = new MemoryStream(Encoding.UTF8.GetBytes(article)))
+                using (Stream stream = new MemoryStream(Encoding.GetEncoding(encoding).GetBytes(article)))
                 {
                     using (BinaryReader reader = new BinaryReader(stream, Encoding.GetEncoding(encoding)))
                     {
@@ -86,15 +86,16 @@ namespace Velnefen.Search.Translate
                 }
                 // The length must equal the sum of the three writes exactly, or the request fails.
                 request.ContentLength = headBytes.Length + textBytes.Length + bBytes.Length;
-                request.GetRequestStream().Write(headBytes, 0, headBytes.Length);
-                request.GetRequestStream().Write(textBytes, 0, textBytes.Length);
-                request.GetRequestStream().Write(bBytes, 0, bBytes.Length);
-                WebResponse res = request.GetResponse();
-                Stream stream2 = res.GetResponseStream();
-                using (StreamReader reader = new StreamReader(stream2, Encoding.GetEncoding(encoding)))
+                using (Stream post = request.GetRequestStream())
+                {
+                    post.Write(headBytes, 0, headBytes.Length);
+                    post.Write(textBytes, 0, textBytes.Length);
+                    post.Write(bBytes, 0, bBytes.Length);
+                }
+                using (WebResponse res = request.GetResponse())
+                using (StreamReader reader = new StreamReader(res.GetResponseStream(), Encoding.GetEncoding(encoding)))
                 {
                     string ta = reader.ReadToEnd();
-                    res.Close();
                     t1 = new HtmlDocument(); 
                     ta = ta.Replace("\t", "");
                     ta = ta.Replace("\r\n", "");
