@@ -46,6 +46,7 @@ namespace Velnefen.Search
         private static int request_cnt_max = 64;
          private static Ini _setting = new Ini("./setting.ini");
 
+        [ThreadStatic]
         private static HtmlNode _inner;
 
         static HtmlDoc(){
@@ -115,7 +116,8 @@ namespace Velnefen.Search
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
                 // The Location header is used as it stands, so a redirect target must be an
-                // absolute URL here. Only GetImage resolves it against the current address.
+                // absolute URL here. Only GetImage resolves it against the current address. The
+                // cookies go along to the target, and the target's cookies are kept.
                 while ((response.StatusCode == HttpStatusCode.Found) || (response.StatusCode == HttpStatusCode.MovedPermanently))
                 {
                     response.Close();
@@ -124,6 +126,7 @@ namespace Velnefen.Search
                     {
                         break;
                     }
+                    request.CookieContainer = cc;
                     response = (HttpWebResponse)request.GetResponse();
                 }
 
@@ -197,7 +200,7 @@ namespace Velnefen.Search
                         {
                             _htmlDocument.LoadHtml(sr.ReadToEnd());
                             HtmlNode _bodyDocument = _htmlDocument.DocumentNode.SelectSingleNode("//html[1]//body[1]");
-                            HtmlNode _image = _bodyDocument.SelectSingleNode(".//img[@src]");
+                            HtmlNode _image = _bodyDocument?.SelectSingleNode(".//img[@src]");
                             if (_image != null)
                             {
                                 Uri _uri = new Uri(url);
@@ -242,6 +245,8 @@ namespace Velnefen.Search
                     {
                     }
                 }
+                // The last answer is closed, whatever its type.
+                response.Close();
             }
             catch (WebException e)
             {
@@ -371,6 +376,10 @@ namespace Velnefen.Search
                 {
                      result =  new StreamReader(GetStreamForResponse(response, timeout), Encoding.GetEncoding(encode));
                     
+                }
+                else
+                {
+                    response.Close();
                 }
             }
             catch (WebException e)
@@ -556,6 +565,7 @@ namespace Velnefen.Search
                     catch (WebException e)
                     {
                         _statusCode = ((HttpWebResponse)e.Response).StatusCode;
+                        e.Response.Close();
 
                     }
                     if (_statusCode != HttpStatusCode.ServiceUnavailable)
@@ -781,7 +791,8 @@ namespace Velnefen.Search
 
             try
             {
-                string _html = Post(post, referer, article, encoding, XMLHttpRequest);
+                // No reply reads as an empty page, as in Get(url).
+                string _html = Post(post, referer, article, encoding, XMLHttpRequest) ?? string.Empty;
 
                 htmlDocument = new HtmlDocument();
 
@@ -847,7 +858,8 @@ namespace Velnefen.Search
                 // POST时必须提交的参数值的长度，需要转换字节数组的长度
                 request.ContentLength = SendBytes.Length;
                 //把POST参数带入请求
-                request.GetRequestStream().Write(SendBytes, 0, SendBytes.Length);
+                using (Stream stream = request.GetRequestStream())
+                    stream.Write(SendBytes, 0, SendBytes.Length);
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
@@ -856,8 +868,8 @@ namespace Velnefen.Search
                     Stream _stream = GetStreamForResponse(response, request.Timeout);
                     StreamReader reader = new StreamReader(_stream, Encoding.GetEncoding(encoding));
                     result = reader.ReadToEnd();
-                    response.Close();
                 }
+                response.Close();
             }
             catch (Exception ex)
             {
@@ -912,7 +924,7 @@ namespace Velnefen.Search
                 request.Referer = referer;
                 request.ContentType = "application/x-www-form-urlencoded";
                 request.Headers.Add("Accept-Encoding", "gzip,deflate,sdch");
-                request.Headers.Add("Accept-Languag", "ja,zh-CN;q=0.8,zh;q=0.6");
+                request.Headers.Add("Accept-Language", "ja,zh-CN;q=0.8,zh;q=0.6");
                 
                 request.Method = "POST";
 
@@ -936,7 +948,8 @@ namespace Velnefen.Search
                 // POST时必须提交的参数值的长度，需要转换字节数组的长度
                 request.ContentLength = SendBytes.Length;
                 //把POST参数带入请求
-                request.GetRequestStream().Write(SendBytes, 0, SendBytes.Length);
+                using (Stream stream = request.GetRequestStream())
+                    stream.Write(SendBytes, 0, SendBytes.Length);
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
@@ -950,6 +963,7 @@ namespace Velnefen.Search
                     {
                         break;
                     }
+                    request.CookieContainer = _cookie;
                     response = (HttpWebResponse)request.GetResponse();
                 }
 
@@ -958,8 +972,8 @@ namespace Velnefen.Search
                     Stream _stream = GetStreamForResponse(response, request.Timeout);
                     StreamReader reader = new StreamReader(_stream, Encoding.GetEncoding(encoding));
                     result = reader.ReadToEnd();
-                    response.Close();
                 }
+                response.Close();
             }
             catch (Exception ex)
             {
@@ -1038,7 +1052,7 @@ namespace Velnefen.Search
                 }
 
                 byte[] SendBytes = null;
-                using (Stream myStream = new MemoryStream(Encoding.GetEncoding("UTF-8").GetBytes(article)))
+                using (Stream myStream = new MemoryStream(Encoding.GetEncoding(encoding).GetBytes(article)))
                 {
                     using (System.IO.BinaryReader r = new System.IO.BinaryReader(myStream, Encoding.GetEncoding(encoding)))
                     {
@@ -1049,7 +1063,8 @@ namespace Velnefen.Search
                 // POST时必须提交的参数值的长度，需要转换字节数组的长度
                 request.ContentLength = SendBytes.Length;
                 //把POST参数带入请求
-                request.GetRequestStream().Write(SendBytes, 0, SendBytes.Length);
+                using (Stream stream = request.GetRequestStream())
+                    stream.Write(SendBytes, 0, SendBytes.Length);
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
@@ -1061,6 +1076,7 @@ namespace Velnefen.Search
                     {
                         break;
                     }
+                    request.CookieContainer = _cookie;
                     response = (HttpWebResponse)request.GetResponse();
                 }
 
@@ -1069,8 +1085,8 @@ namespace Velnefen.Search
                     Stream _stream = GetStreamForResponse(response, request.Timeout);
                     StreamReader reader = new StreamReader(_stream, Encoding.GetEncoding(encoding));
                     result = reader.ReadToEnd();
-                    response.Close();
                 }
+                response.Close();
             }
             catch (Exception ex)
             {
@@ -1148,7 +1164,7 @@ namespace Velnefen.Search
         /// <summary>
         /// Returns the first node matched by the XPath inner whose attribute prop, trimmed, equals
         /// value; an empty prop takes the first match. The result is also kept in the static
-        /// _inner, which all callers share.
+        /// _inner, one for each thread.
         /// </summary>
         public static HtmlNode GetInner(HtmlNode parent, string inner, string prop, string value)
         {

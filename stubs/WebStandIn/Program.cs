@@ -3,10 +3,11 @@
 // (point http_proxy or WebRequest.DefaultWebProxy at http://127.0.0.1:PORT/), and it answers
 // each from the pages folder it was started on, as its index file names them:
 //
-//   METHOD URL [BODY] TYPE FILE [gzip]
+//   METHOD URL [BODY] TYPE FILE [gzip] [cookie=NAME=VALUE]
 //
-// a line a page, fields split by white space; BODY only for POST; TYPE is the content type sent,
-// or 302 to redirect to the address given as FILE; gzip sends the file gzip-encoded. Lines
+// a line a page, fields split by white space; BODY only for POST, read in the charset its
+// content type names; TYPE is the content type sent, or 302 to redirect to the address given as
+// FILE; gzip sends the file gzip-encoded; cookie= sets that cookie on the site. Lines
 // starting with # are comments. What no line names gets 404. The translator's two addresses get
 // an answer computed from the request: translate_a/t echoes its text, translate_f puts the
 // uploaded file's text in a <pre>, in the charset of the form's "ie" field.
@@ -27,7 +28,7 @@ namespace WebStandIn
     {
         private class Page
         {
-            public string Method, Url, Body, Type, File;
+            public string Method, Url, Body, Type, File, Cookie;
             public bool Gzip;
         }
 
@@ -52,7 +53,8 @@ namespace WebStandIn
                 pages.Add(new Page
                 {
                     Method = f[0], Url = Normal(f[1]), Body = i == 3 ? f[2] : null,
-                    Type = f[i], File = f[i + 1], Gzip = f.Length > i + 2 && f[i + 2] == "gzip"
+                    Type = f[i], File = f[i + 1], Gzip = f.Length > i + 2 && f[i + 2] == "gzip",
+                    Cookie = f.Skip(i + 2).Where(x => x.StartsWith("cookie=")).Select(x => x.Substring(7) + "; path=/").FirstOrDefault()
                 });
             }
 
@@ -119,7 +121,9 @@ namespace WebStandIn
                 return;
             }
 
-            string sent = Normal(Encoding.UTF8.GetString(body));
+            string type = request.ContentType ?? "";
+            int named = type.IndexOf("charset=");
+            string sent = Normal((named < 0 ? Encoding.UTF8 : Encoding.GetEncoding(type.Substring(named + 8))).GetString(body));
             Page page = pages.FirstOrDefault(p => p.Method == request.HttpMethod && p.Url == Normal(url)
                 && (p.Body == null || p.Body == sent));
             if (page == null)
@@ -127,6 +131,8 @@ namespace WebStandIn
                 context.Response.StatusCode = 404;
                 return;
             }
+            if (page.Cookie != null)
+                context.Response.AppendHeader("Set-Cookie", page.Cookie);
             if (page.Type == "302")
             {
                 context.Response.StatusCode = 302;

@@ -45,6 +45,10 @@ namespace Velnefen.Search.Tests
             Assert.Contains("Hello page", text);
 
             Assert.Equal("{\"answer\":42}\n", new HtmlDoc(E + "/dir/page.html", cookies).Post4Json(E + "/json", "q=x", "UTF-8"));
+
+            // The cookie that the redirect's target sets is kept.
+            new HtmlDoc(E + "/login", cookies);
+            Assert.Equal("1", cookies.GetCookies(new System.Uri(E))["session"].Value);
         }
 
         [Fact]
@@ -66,6 +70,8 @@ namespace Velnefen.Search.Tests
             HtmlDoc html = new HtmlDoc();
             Assert.Contains("Posted", html.Post(E + "/form", E, "a=1&b=2"));
             Assert.Null(html.Post(E + "/form", E, "a=1"));
+            Assert.Null(html.Get(E + "/form", E, "a=1").DocumentNode.SelectSingleNode("//p"));
+            Assert.Contains("Posted", html.Post(E + "/form", E, "q=日本", "Shift_JIS"));
             Assert.Equal("Posted", Text(html.Post4Html(E + "/form", E, "a=1&b=2")));
             Assert.Equal("Posted", Text(html.Get(E + "/form", E, "a=1&b=2")));
             Assert.Equal("{\"answer\":42}\n", html.Post4Json(E + "/json", "q=x", "UTF-8"));
@@ -82,6 +88,7 @@ namespace Velnefen.Search.Tests
             using (Bitmap wrapped = record.GetImage(E + "/photo.html"))
                 Assert.Equal(Color.FromArgb(255, 0, 0), wrapped.GetPixel(1, 1));
             Assert.Null(record.GetImage(E + "/missing.png"));
+            Assert.Null(record.GetImage(E + "/data.txt"));
             Assert.Equal(new[] { E + "/dot.png", E + "/photo.html" }, record.ImageLinks);
         }
     }
