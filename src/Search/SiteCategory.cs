@@ -73,10 +73,12 @@ namespace Velnefen.Search
             get
             {
                 // Builds fresh copies on every access, so changes to returned items do not affect
-                // this element's children.
+                // this element's children. Only child elements are categories; comments and text
+                // are passed over.
                 List<SiteCategory> _subCategory = new List<SiteCategory>();
                 for (XmlNode n = this.FirstChild; n != null; n = n.NextSibling)
                 {
+                    if (n.NodeType == XmlNodeType.Element)
                     _subCategory.Add(new SiteCategory(n));
                 }
                 return _subCategory;
