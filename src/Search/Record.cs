@@ -236,14 +236,15 @@ namespace Velnefen.Search
             // is kept as the extension.
             for (int i = 0; i < uris.Length - 1; i++)
                 naming += uris[i];
+            // A name with no characters before the extension draws its characters from the
+            // extension.
+            string letters = naming.Length > 0 ? naming : uris[uris.Length - 1];
             Random rd = new Random();
 
             do
             {
-                // A name with no characters before the extension makes naming empty, and
-                // Random.Next(0) then returns 0, so the indexer throws.
-                int index = rd.Next(naming.Length);
-                char ch = naming[index];
+                int index = rd.Next(letters.Length);
+                char ch = letters[index];
                 naming += ch.ToString();
 
                 file_name = naming + "." + uris[uris.Length - 1];

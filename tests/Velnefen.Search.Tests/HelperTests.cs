@@ -91,6 +91,7 @@ namespace Velnefen.Search.Tests
                 File.WriteAllText(path, "");
                 for (int i = 0; i < 20; i++)
                     Assert.NotEqual(path, Record.ImageLocalPath("http://img.example.com/x/My_Photo%20A.JPG"));
+                Assert.Matches("^\\./img1/[jpg]\\.jpg$", Record.ImageLocalPath("http://img.example.com/x/.jpg"));
             }
             finally
             {
