@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Velnefen.Search;
 using HtmlAgilityPack;
 
@@ -18,40 +17,8 @@ namespace Velnefen.Search.Ikea
         private static string urlQuery = Ikea.site + Ikea.area["jp"] + @"/search/?query=";
 
         public delegate void _IkeaEvent(IkeaRecord newrecord);
-        private static _IkeaEvent _event;
-        /// <summary>
-        /// Lock-free event accessors: each retries Delegate.Combine or Remove until CompareExchange
-        /// sees _event unchanged, so concurrent subscribers are not lost.
-        /// </summary>
-        public static event _IkeaEvent IkeaEventHander
-        {
-            add
-            {
-                _IkeaEvent ihandler;
-                _IkeaEvent compareValue;
-                ihandler = _event;
-                do
-                {
-                    compareValue = ihandler;
-                    _IkeaEvent value2 = (_IkeaEvent)Delegate.Combine(compareValue, value);
-                    ihandler = Interlocked.CompareExchange(ref _event, value2, compareValue);
-                }
-                while (ihandler != compareValue);
-            }
-            remove
-            {
-                _IkeaEvent ihandler;
-                _IkeaEvent compareValue;
-                ihandler = _event;
-                do
-                {
-                    compareValue = ihandler;
-                    _IkeaEvent value2 = (_IkeaEvent)Delegate.Remove(compareValue, value);
-                    ihandler = Interlocked.CompareExchange(ref _event, value2, compareValue);
-                }
-                while (ihandler != compareValue);
-            }
-        }
+        public static event _IkeaEvent IkeaEventHander;
+
         public static string Site(string country)
         {
             // Only an empty country returns the bare site; any other value, whatever it is, yields
@@ -75,39 +42,39 @@ namespace Velnefen.Search.Ikea
             {
                 if (doc != null && doc.DocumentNode != null)
                 {//include table: productsTable
-                    HtmlNode tt = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
+                    HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
                     // A body whose Id is "productDisplay" means the search went straight to a
                     // single product page, handled in the else branch.
-                    if (tt != null && tt.Id != "productDisplay")
+                    if (body != null && body.Id != "productDisplay")
                     {
-                        HtmlNode t1 = HtmlDoc.GetInner(tt, "div", "id", "allContent");
-                        t1 = HtmlDoc.GetInner(t1, "div", "id", "mainPadding");
-                        t1 = HtmlDoc.GetInner(t1, "div", "id", "main");
-                        t1 = HtmlDoc.GetInner(t1, "div", "class", "rightContent");
-                        t1 = HtmlDoc.GetInner(t1, "div", "id", "productsContainer");
-                        HtmlNode t2 = HtmlDoc.GetInner(t1, "table", "id", "productsTable");
-                        // If any lookup in the chain above finds nothing, t2 is null here and the
+                        HtmlNode container = HtmlDoc.GetInner(body, "div", "id", "allContent");
+                        container = HtmlDoc.GetInner(container, "div", "id", "mainPadding");
+                        container = HtmlDoc.GetInner(container, "div", "id", "main");
+                        container = HtmlDoc.GetInner(container, "div", "class", "rightContent");
+                        container = HtmlDoc.GetInner(container, "div", "id", "productsContainer");
+                        HtmlNode table = HtmlDoc.GetInner(container, "table", "id", "productsTable");
+                        // If any lookup in the chain above finds nothing, table is null here and the
                         // exception is swallowed by the catch below, returning whatever was
                         // collected.
-                        if (t2.Id == "productsTable")
+                        if (table.Id == "productsTable")
                         {
-                            foreach (HtmlNode t3 in t2.SelectNodes("tr"))
+                            foreach (HtmlNode row in table.SelectNodes("tr"))
                             {
-                                foreach (HtmlNode t4 in t3.SelectNodes("td"))
+                                foreach (HtmlNode cell in row.SelectNodes("td"))
                                 {
-                                    HtmlNode t5 = t4.SelectSingleNode(".//div[1]");
+                                    HtmlNode product = cell.SelectSingleNode(".//div[1]");
                                     // Cells without a class attribute are passed over.
-                                    if (t5 != null && t5.GetAttributeValue("class", "").Trim() == "productContainer")
+                                    if (product != null && product.GetAttributeValue("class", "").Trim() == "productContainer")
                                     {
                                         count++;
-                                        HtmlNode t6 = t5.SelectSingleNode(".//div[1]//div[1]//a");
+                                        HtmlNode anchor = product.SelectSingleNode(".//div[1]//div[1]//a");
                                         // The href is site-relative, so the host is prefixed to
                                         // form the product URL.
-                                        IkeaRecord r = new IkeaRecord(Ikea.site + t6.Attributes["href"].Value.Trim());
+                                        IkeaRecord r = new IkeaRecord(Ikea.site + anchor.Attributes["href"].Value.Trim());
                                         if (r.isValid)
                                         {
                                             searchResults.Add(r);
-                                            _event?.Invoke(r);
+                                            IkeaEventHander?.Invoke(r);
                                         }
                                     }
                                 }
@@ -123,7 +90,7 @@ namespace Velnefen.Search.Ikea
                         if (r.isValid)
                         {
                             searchResults.Add(r);
-                            _event?.Invoke(r);
+                            IkeaEventHander?.Invoke(r);
                         }
                     }
                 }
@@ -138,7 +105,7 @@ namespace Velnefen.Search.Ikea
                         if (r.isValid)
                         {
                             searchResults.Add(r);
-                            _event?.Invoke(r);
+                            IkeaEventHander?.Invoke(r);
                         }
                     }
                 }
@@ -187,17 +154,17 @@ namespace Velnefen.Search.Ikea
             if (_dic.ContainsKey(_shopCode)) _ShopName = _dic[_shopCode];
             try
             {
-                System.Xml.XmlNode t2 = null;
-                // Takes the first "stock" child; if none matches, t2 is the last child and the
+                System.Xml.XmlNode stock = null;
+                // Takes the first "stock" child; if none matches, stock is the last child and the
                 // reads below normally fail into the catch.
                 for (int j = 0; j < shop.ChildNodes.Count; j++)
                 {
-                    t2 = shop.ChildNodes[j];
-                    if (t2.Name.Trim() == "stock") break;
+                    stock = shop.ChildNodes[j];
+                    if (stock.Name.Trim() == "stock") break;
                 }
-                _availableStock = Convert.ToInt32(t2.SelectSingleNode("availableStock").InnerText);
-                _ValidDate = t2.SelectSingleNode("validDate").InnerText;
-                System.Xml.XmlNode fNode = t2.SelectSingleNode("forecasts");
+                _availableStock = Convert.ToInt32(stock.SelectSingleNode("availableStock").InnerText);
+                _ValidDate = stock.SelectSingleNode("validDate").InnerText;
+                System.Xml.XmlNode fNode = stock.SelectSingleNode("forecasts");
                 // A failure partway leaves the current stock and any forecasts read so far, with
                 // the rest at their defaults.
                 foreach (System.Xml.XmlNode fd in fNode)
