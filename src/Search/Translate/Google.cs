@@ -60,7 +60,7 @@ namespace Velnefen.Search.Translate
         /// </summary>
         private HtmlDocument PostMimeArticle(string url, string encoding, string boundary, string postHeader, string article)
         {
-            HtmlDocument t1 = null;
+            HtmlDocument doc = null;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
@@ -71,11 +71,10 @@ namespace Velnefen.Search.Translate
                 request.Timeout = 10 * 60 * 1000;
                 request.KeepAlive = true;
                 request.AllowAutoRedirect = false;
-                string s = string.Empty;
                 // Closing delimiter of the multipart body, sent after the article bytes.
-                s += "\r\n--" + boundary + "--\r\n";
+                string tail = "\r\n--" + boundary + "--\r\n";
                 byte[] headBytes = Encoding.UTF8.GetBytes(postHeader);
-                byte[] bBytes = Encoding.UTF8.GetBytes(s);
+                byte[] tailBytes = Encoding.UTF8.GetBytes(tail);
                 byte[] textBytes = null;
                 using (Stream stream = new MemoryStream(Encoding.GetEncoding(encoding).GetBytes(article)))
                 {
@@ -85,27 +84,27 @@ namespace Velnefen.Search.Translate
                     }
                 }
                 // The length must equal the sum of the three writes exactly, or the request fails.
-                request.ContentLength = headBytes.Length + textBytes.Length + bBytes.Length;
+                request.ContentLength = headBytes.Length + textBytes.Length + tailBytes.Length;
                 using (Stream post = request.GetRequestStream())
                 {
                     post.Write(headBytes, 0, headBytes.Length);
                     post.Write(textBytes, 0, textBytes.Length);
-                    post.Write(bBytes, 0, bBytes.Length);
+                    post.Write(tailBytes, 0, tailBytes.Length);
                 }
                 using (WebResponse res = request.GetResponse())
                 using (StreamReader reader = new StreamReader(res.GetResponseStream(), Encoding.GetEncoding(encoding)))
                 {
-                    string ta = reader.ReadToEnd();
-                    t1 = new HtmlDocument(); 
-                    ta = ta.Replace("\t", "");
-                    ta = ta.Replace("\r\n", "");
-                    t1.LoadHtml(ta);
+                    string page = reader.ReadToEnd();
+                    doc = new HtmlDocument(); 
+                    page = page.Replace("\t", "");
+                    page = page.Replace("\r\n", "");
+                    doc.LoadHtml(page);
                 }
             }
             catch(Exception ex) { 
                 Debug.WriteLine(ex.ToString()); 
             }
-            return t1;
+            return doc;
         }
 
         public string TranslateText(string input, string from, string to)
@@ -123,18 +122,18 @@ namespace Velnefen.Search.Translate
         //不能真正的实现翻译，只能取出语句的第一种解释
         public string TranslateText(string input, string from, string to, string encoding)
         {
-            string next1, next2, c = input;
-            char[] next3 = new char[] { '.', '?', '!', ';', '\n', '。', '、', '！', '？' };
+            string translation;
+            char[] delimiters = new char[] { '.', '?', '!', ';', '\n', '。', '、', '！', '？' };
             // Sentence punctuation is removed by the split, and each piece ends with "。" in the
             // output whatever the target language.
-            string[] t1 = c.Split(next3, StringSplitOptions.RemoveEmptyEntries);
+            string[] sentences = input.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
             string output = string.Empty;
-            foreach (string i1 in t1)
+            foreach (string sentence in sentences)
             {
-                foreach (string i2 in GetShortSentences(i1))
+                foreach (string chunk in GetShortSentences(sentence))
                 {
                     string url = string.Format(@"http://translate.google.co.jp/translate_a/t?client=t&text={0}&hl={2}&sl={1}&tl={2}&ie=UTF-8&oe=UTF-8&multires=1&otf=1&ssel=0&tsel=0&sc=1",
-                        Uri.EscapeDataString(i2), from, to);
+                        Uri.EscapeDataString(chunk), from, to);
                     //&sl은 語言, &tl은 目標語言, gb2312 = GB2312-80,utf8
                     string src = html.GetJavascript(url, encoding);
                     // Keeps only the first nested-array block that is followed by the source
@@ -147,20 +146,19 @@ namespace Velnefen.Search.Translate
                     List<string[]> container = new List<string[]>();
                     foreach (Match match in matchCol)
                     {
-                        next2 = match.Value;
-                        t = next2.Trim(new char[] { '[', ']' });
-                        string[] arrurl = t.Split(new string[] { "\",\"" }, StringSplitOptions.RemoveEmptyEntries);
-                        for (int i = 0; i < arrurl.Length; i++) arrurl[i] = arrurl[i].Trim(new char[] { '"' });
-                        container.Add(arrurl);
+                        t = match.Value.Trim(new char[] { '[', ']' });
+                        string[] fields = t.Split(new string[] { "\",\"" }, StringSplitOptions.RemoveEmptyEntries);
+                        for (int i = 0; i < fields.Length; i++) fields[i] = fields[i].Trim(new char[] { '"' });
+                        container.Add(fields);
                     }
-                    next1 = string.Empty;
+                    translation = string.Empty;
                     for (int i = 0; i < container.Count; i++)
                     {
                         // Takes the first string in each matched pair as the translated segment.
-                        next1 += container[i][0];
-                        next1 += " ";
+                        translation += container[i][0];
+                        translation += " ";
                     }
-                    output += next1.Trim().Replace("\\\"", "\"");
+                    output += translation.Trim().Replace("\\\"", "\"");
                 }
                 output += @"。";
             }
@@ -212,8 +210,8 @@ namespace Velnefen.Search.Translate
             // none, an empty string is returned.
             if (doc != null && doc.DocumentNode != null && doc.DocumentNode.SelectSingleNode(".//pre") != null)
             {
-                HtmlNode t1 = doc.DocumentNode.SelectSingleNode(".//pre");
-                return HtmlDoc.Decode(t1.InnerText);
+                HtmlNode pre = doc.DocumentNode.SelectSingleNode(".//pre");
+                return HtmlDoc.Decode(pre.InnerText);
             }
             return string.Empty;
         }
