@@ -135,35 +135,35 @@ namespace Velnefen.Search.Ccr
                     throw new Exception();
                 HtmlNode nd = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
                 Debug.WriteLine(nd.InnerHtml);
-                var non_table_node = nd.SelectNodes(".//td").Where(td => ((td.Id != null) && (td.Id.Equals("mainmenu_list"))));
-                var non_div_node = nd.SelectNodes(".//td").Where(td => ((td.Id != null) && (td.Id.Equals("submenu_list"))));
+                var mainMenuCells = nd.SelectNodes(".//td").Where(td => ((td.Id != null) && (td.Id.Equals("mainmenu_list"))));
+                var subMenuCells = nd.SelectNodes(".//td").Where(td => ((td.Id != null) && (td.Id.Equals("submenu_list"))));
 
-                Debug.WriteLine(non_table_node.Count());
-                Debug.WriteLine(non_div_node.Count());
+                Debug.WriteLine(mainMenuCells.Count());
+                Debug.WriteLine(subMenuCells.Count());
 
                 // Exactly one main menu cell and one submenu cell are expected; any other layout
                 // stops the parse with false.
-                if (non_table_node.Count() != 1 || non_div_node.Count() != 1)
+                if (mainMenuCells.Count() != 1 || subMenuCells.Count() != 1)
                     return false;
 
-                var table = non_table_node.First().SelectNodes("./ul//li").ToArray();
-                var div = non_div_node.First().SelectNodes("./div").ToArray();
+                var menuItems = mainMenuCells.First().SelectNodes("./ul//li").ToArray();
+                var subMenus = subMenuCells.First().SelectNodes("./div").ToArray();
 
-                Debug.WriteLine(table.Count());
-                Debug.WriteLine(div.Count());
+                Debug.WriteLine(menuItems.Count());
+                Debug.WriteLine(subMenus.Count());
                 // Menu items and submenu divs are paired by position, so unequal counts would
                 // attach children to the wrong parent.
-                if (table.Count() != div.Count())
+                if (menuItems.Count() != subMenus.Count())
                     return false;
-                for(int index = 0; index< table.Count(); index ++)
+                for(int index = 0; index< menuItems.Count(); index ++)
                 {
-                    var nav = table[index].SelectSingleNode("./a[1]");
+                    var nav = menuItems[index].SelectSingleNode("./a[1]");
                     SiteCategory cat = new SiteCategory(_CategoryNodeDoc, "L0");
                     cat["name"] = HtmlDoc.Decode(nav.InnerText);
                     // Hrefs are taken as site-relative and prefixed with Site.
                     cat["url"] = Site + HtmlDoc.Decode(nav.Attributes["href"].Value);
                     cat["category"] = cat["name"];
-                    var subCategories = div[index].SelectNodes("./a");
+                    var subCategories = subMenus[index].SelectNodes("./a");
                     foreach (var subCat in subCategories)
                     {
                         SiteCategory lowerCat = new SiteCategory(_CategoryNodeDoc, "L1");
@@ -176,7 +176,7 @@ namespace Velnefen.Search.Ccr
                     }
                     categories.Add(cat);
 
-                    ProgressChanged((double)(100.0 * categories.Count / table.Count()));
+                    ProgressChanged(100.0 * categories.Count / menuItems.Count());
                 }
             }
             catch (Exception e)
@@ -295,11 +295,11 @@ namespace Velnefen.Search.Ccr
                     return products;
 
                 Regex num = new Regex(@"\'[0-9]*\'");
-                Match mune = num.Match(list_next[0].Attributes["onClick"].Value);
-                if (!mune.Success)
+                Match lastPage = num.Match(list_next[0].Attributes["onClick"].Value);
+                if (!lastPage.Success)
                     return products;
                 // For example, onClick text holding '12' gives a page count of 12.
-                _SearchResultPageNum = int.Parse(mune.Value.Trim(new char[]{'\''}));
+                _SearchResultPageNum = int.Parse(lastPage.Value.Trim(new char[]{'\''}));
 
                 list = _GetProductListUrlSub(cat, id);
                 products = list.Count();
