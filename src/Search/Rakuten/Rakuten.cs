@@ -627,9 +627,9 @@ namespace Velnefen.Search.Rakuten
 				var exNode = data.SelectNodes(".//div").Where(d => d.Id != null && d.Id.Equals("jsonContainer"));
 				if (exNode.Count() == 1)
 				{
-					string hoge = exNode.ElementAt(0).InnerText.Replace(" \"expanded\":1,","");
-					Debug.WriteLine(hoge);
-					category = _ParseSubCategory(url, hoge.Trim(new char[] { '{', '}' }),level).ToList();
+					string json = exNode.ElementAt(0).InnerText.Replace(" \"expanded\":1,","");
+					Debug.WriteLine(json);
+					category = _ParseSubCategory(url, json.Trim(new char[] { '{', '}' }),level).ToList();
 				}
 			
 			}
@@ -659,9 +659,9 @@ namespace Velnefen.Search.Rakuten
 				var exNode = data.SelectNodes(".//div").Where(d => d.Id != null && d.Id.Equals("jsonContainer"));
 				if (exNode.Count() == 1)
 				{
-					string hoge = exNode.ElementAt(0).InnerText.Replace(" \"expanded\":1,","");
-					Debug.WriteLine(hoge);
-					category = _ParseSubCategory(url, hoge.Trim(new char[] { '{', '}' }),0);
+					string json = exNode.ElementAt(0).InnerText.Replace(" \"expanded\":1,","");
+					Debug.WriteLine(json);
+					category = _ParseSubCategory(url, json.Trim(new char[] { '{', '}' }),0);
 					foreach (var a in category)
 					{
 						this._CategoryNodeDoc.AppendChild(a);
@@ -758,21 +758,21 @@ namespace Velnefen.Search.Rakuten
 					int depth = 0;
 
 					{
-						int be = 0;
-						int af = 0;
+						int opened = 0;
+						int closed = 0;
 						int search = 0;
 						while (search < suburl.Length)
 						{
 							switch (suburl[search])
 							{
 								case '[':
-									be++;
+									opened++;
 									break;
 								case ']':
-									af++;
+									closed++;
 									break;
 							}
-							if (be == af && be != 0)
+							if (opened == closed && opened != 0)
 							{
 								depth = search + 1;
 								break;
@@ -876,8 +876,8 @@ namespace Velnefen.Search.Rakuten
 							{
 								attLine = true;
 								var cnt = 0;
-								foreach ( var ccc in suba.SelectNodes(".//a")) {
-									if ( ccc.Attributes.Contains("class") && ccc.Attributes["class"].Value.Equals("searchProductLink")) {
+								foreach ( var anchor in suba.SelectNodes(".//a")) {
+									if ( anchor.Attributes.Contains("class") && anchor.Attributes["class"].Value.Equals("searchProductLink")) {
 										cnt++;
 									}
 								}
