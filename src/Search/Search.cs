@@ -17,15 +17,15 @@ namespace Velnefen.Search
     [XmlRoot("Search", IsNullable = false)]
     public class Search : ISearch, IXmlSerializable
     {
-        private static System.Reflection.AssemblyTitleAttribute asmttl;
+        private static System.Reflection.AssemblyTitleAttribute assemblyTitle;
         public static string TempPath;
 
         static Search()
         {
-            asmttl = ((System.Reflection.AssemblyTitleAttribute)System.Attribute.GetCustomAttribute(System.Reflection.Assembly.GetExecutingAssembly(), typeof(System.Reflection.AssemblyTitleAttribute)));
+            assemblyTitle = ((System.Reflection.AssemblyTitleAttribute)System.Attribute.GetCustomAttribute(System.Reflection.Assembly.GetExecutingAssembly(), typeof(System.Reflection.AssemblyTitleAttribute)));
             // Per-application folder under the user's temp directory, named from the assembly
             // title and ending in a backslash.
-            TempPath = string.Concat(Path.GetTempPath(), asmttl.Title, @"\");
+            TempPath = string.Concat(Path.GetTempPath(), assemblyTitle.Title, @"\");
 
             if (!Directory.Exists(TempPath))
                 Directory.CreateDirectory(TempPath);
@@ -367,9 +367,9 @@ namespace Velnefen.Search
             // Expects the layout written by WriteXml: MainCategories with a Number attribute, then
             // L0 elements.
             xml.ReadToDescendant("MainCategories");
-            int tt = int.Parse(xml.GetAttribute("Number"));
+            int number = int.Parse(xml.GetAttribute("Number"));
             List<SiteCategory> l = new List<SiteCategory>();
-            if (tt > 0)
+            if (number > 0)
             {
                 xml.ReadToFollowing("L0");
                 do
@@ -390,8 +390,8 @@ namespace Velnefen.Search
             // are read.
             bool written = xml.ReadToNextSibling("SubCategories");
             xml.MoveToElement();
-            tt = written ? int.Parse(xml.GetAttribute("Number")) : 0;
-            if (MainCategories.Count() > 0 && tt > 0)
+            number = written ? int.Parse(xml.GetAttribute("Number")) : 0;
+            if (MainCategories.Count() > 0 && number > 0)
             {
                 xml.ReadToFollowing("L0");
                 do

@@ -31,24 +31,23 @@ namespace Velnefen.Search.Rakuten
         public override bool GetBrief(HtmlNode node)
         {
             // Without this container nothing is read and only the base class handles the node.
-            HtmlNode nobrief = node.SelectSingleNode(".//div[@class = \"rsrSResultItemTxt\"]");
-            if (nobrief != null)
+            HtmlNode itemText = node.SelectSingleNode(".//div[@class = \"rsrSResultItemTxt\"]");
+            if (itemText != null)
             {
-                HtmlNode anchorProduct = nobrief.SelectSingleNode(".//a[@href]");
-                string dummy; // w/ side effects
+                HtmlNode anchorProduct = itemText.SelectSingleNode(".//a[@href]");
                 if (anchorProduct != null)
                 {
                     // Name is stored both in the info map and in the field, so both stay equal.
-                    _info["Name"] = dummy = _name = anchorProduct.InnerText.Trim();
-                    _info["URL"] = dummy = _link = anchorProduct.Attributes["href"].Value;
+                    _info["Name"] = _name = anchorProduct.InnerText.Trim();
+                    _info["URL"] = _link = anchorProduct.Attributes["href"].Value;
                 }
-                HtmlNode nobrief2 = node.SelectSingleNode(".//p[@class = \"price\"]");
-                if (nobrief2 != null)
+                HtmlNode priceParagraph = node.SelectSingleNode(".//p[@class = \"price\"]");
+                if (priceParagraph != null)
                 {
-                    anchorProduct = nobrief2.SelectSingleNode(".//a[@href]");
+                    anchorProduct = priceParagraph.SelectSingleNode(".//a[@href]");
                     // Strips the yen sign so only the number remains; a price paragraph with no
                     // link gives its own text.
-                    _price = HtmlDoc.Decode((anchorProduct ?? nobrief2).InnerText).Replace("円", "").Trim();
+                    _price = HtmlDoc.Decode((anchorProduct ?? priceParagraph).InnerText).Replace("円", "").Trim();
                 }
                 // Translates whatever Name holds, so an item with no product link gets a
                 // translation of the previous or empty name.
