@@ -109,8 +109,7 @@ namespace Velnefen.Search
         /// </summary>
         private void DisplayTree(ref TreeNode node, List<SiteCategory> list, int level)
         {
-            int n = level;
-            if (n > Level)
+            if (level > Level)
             {
                 return;
             }
@@ -121,7 +120,7 @@ namespace Velnefen.Search
 
                 if (obj.ChildNodes.Count > 0)
                 {
-                    DisplayTree(ref nn, obj.SubCategory, n + 1);
+                    DisplayTree(ref nn, obj.SubCategory, level + 1);
                 }
 
                 node.Nodes.Add(nn);
@@ -196,11 +195,9 @@ namespace Velnefen.Search
             string name = GetNodeName(e.Node.Text);
             // The depth tag comes from the first root's name. For example, "L2" and node level 1
             // give "L3", so a name that appears at several depths resolves to this one.
-            int h = int.Parse(_myCategory.First().Name.Replace("L", ""));
-            string l = "L";
-            int v = (h + e.Node.Level);
-            string x = l + v.ToString();
-            SiteCategory cate = new SiteCategory(SiteCategory.Get(_myCategory, name, x).Clone());
+            int rootLevel = int.Parse(_myCategory.First().Name.Replace("L", ""));
+            string level = "L" + (rootLevel + e.Node.Level);
+            SiteCategory cate = new SiteCategory(SiteCategory.Get(_myCategory, name, level).Clone());
             // The selection holds copies without children, so a checked parent does not carry its
             // subtree.
             while (cate.SubCategory.Count > 0)
