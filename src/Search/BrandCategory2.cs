@@ -111,15 +111,15 @@ namespace Velnefen.Search
             this.Category.Items.Clear();
             if ((category != null) && (0 < category.SubCategory.Count))
             {
-                int num = 0;
+                int max = 0;
                 foreach (SiteCategory subCategory in category.SubCategory)
                 {
                     this.Category.Items.Add(subCategory["name"]);
                     // The drop-down width is set to the longest name's character count, not a
                     // pixel measure.
-                    num = (num > subCategory["name"].Length) ? num : subCategory["name"].Length;
+                    max = (max > subCategory["name"].Length) ? max : subCategory["name"].Length;
                 }
-                this.Category.DropDownWidth = num;
+                this.Category.DropDownWidth = max;
             }
         }
 
@@ -157,8 +157,7 @@ namespace Velnefen.Search
         {
             System.Collections.Generic.List<SiteCategory> argument = new System.Collections.Generic.List<SiteCategory>();
             argument.Add(this.data[this.Brand.SelectedIndex]);
-            System.Collections.Generic.List<SiteCategory> list2 = argument;
-            this.WorkerFetchAll.RunWorkerAsync(list2);
+            this.WorkerFetchAll.RunWorkerAsync(argument);
         }
 
         public void FetchSelectedBrandCategory()
@@ -220,16 +219,16 @@ namespace Velnefen.Search
             this.Category.FormattingEnabled = true;
             this.Category.Location = new Point(130, 2);
             this.Category.Name = "Category";
-            this.Category.Size = new Size(0xa9, 0x18);
+            this.Category.Size = new Size(169, 24);
             this.Category.TabIndex = 12;
             this.Category.SelectedIndexChanged += new EventHandler(this.Category_SelectedIndexChanged);
             this.Brand.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Top;
             this.Brand.DropDownStyle = ComboBoxStyle.DropDownList;
-            this.Brand.Font = new Font("MS UI Gothic", 10f, FontStyle.Bold, GraphicsUnit.Point, 0x80);
+            this.Brand.Font = new Font("MS UI Gothic", 10f, FontStyle.Bold, GraphicsUnit.Point, 128);
             this.Brand.FormattingEnabled = true;
             this.Brand.Location = new Point(4, 4);
             this.Brand.Name = "Brand";
-            this.Brand.Size = new Size(120, 0x15);
+            this.Brand.Size = new Size(120, 21);
             this.Brand.TabIndex = 13;
             this.Brand.SelectedIndexChanged += new EventHandler(this.Brand_SelectedIndexChanged);
             this.WorkerFetchAll.WorkerReportsProgress = true;
@@ -241,7 +240,7 @@ namespace Velnefen.Search
             base.Controls.Add(this.Category);
             base.Controls.Add(this.Brand);
             base.Name = "BrandCategory";
-            base.Size = new Size(0x12e, 0x1d);
+            base.Size = new Size(302, 29);
             base.ResumeLayout(false);
         }
 
@@ -278,27 +277,27 @@ namespace Velnefen.Search
         private void search_OnProgressChanged(object sender, EventArgs e)
         {
             ISearch search = (ISearch)sender;
-            SearchEventArgs e2 = (SearchEventArgs)e;
+            SearchEventArgs ev = (SearchEventArgs)e;
             try
             {
-                if (e2.Product != null)
+                if (ev.Product != null)
                 {
-                    this._list.Add(e2.Product);
+                    this._list.Add(ev.Product);
                 }
                 // With no known total, the search's own percentage is passed on; otherwise
                 // progress is records collected over the expected total, for example 30 of 120
                 // gives 25.
-                if (e2.Count == 0)
+                if (ev.Count == 0)
                 {
-                    this.ProgressChanged((int)e2.Progress);
+                    this.ProgressChanged((int)ev.Progress);
                 }
                 else
                 {
-                    this.ProgressChanged((int)((100.0 * this._list.Count) / ((double)e2.Count)));
+                    this.ProgressChanged((int)(100.0 * this._list.Count / ev.Count));
                 }
                 // Reaching 100 ends the fetch: handlers are removed and the collected list is
                 // handed to listeners as is, not copied.
-                if ((int)e2.Progress == 100)
+                if ((int)ev.Progress == 100)
                 {
                     this.ProgressChanged(100);
                     search.OnProgressChanged -= new EventHandler(this.search_OnProgressChanged);
@@ -336,17 +335,17 @@ namespace Velnefen.Search
             // display.
             worker.ReportProgress(0);
             int index = 0;
-            foreach (SiteCategory category2 in brands)
+            foreach (SiteCategory brand in brands)
             {
                 // One file per brand, named from its "name" entry, starting with a header row
                 // taken from the search's record columns.
-                CSV csv = new CSV(category2["name"] + ".csv", this._search.RecordColumn.Count, 0);
+                CSV csv = new CSV(brand["name"] + ".csv", this._search.RecordColumn.Count, 0);
                 csv.Add(this._search.RecordColumn.ToArray());
                 // Every record reported while this brand is fetched is appended as one row of its
                 // extended info and flushed at once, so rows already written stay on disk if a
                 // later fetch throws.
-                EventHandler value = delegate (object o, EventArgs e1) {
-                    SearchEventArgs args = e1 as SearchEventArgs;
+                EventHandler handler = delegate (object source, EventArgs eventArgs) {
+                    SearchEventArgs args = eventArgs as SearchEventArgs;
                     if (args.Product != null)
                     {
                         Record product = args.Product;
@@ -358,14 +357,14 @@ namespace Velnefen.Search
                 };
                 // The handler is attached for this brand only and detached after its parallel loop
                 // finishes or fails, so rows from one brand never reach another brand's file.
-                this._search.OnProgressChanged += value;
+                this._search.OnProgressChanged += handler;
                 try
                 {
                 // Each brand's subcategories are fetched concurrently, at most eight at a time and
                 // at least one, so an empty subcategory list still yields a valid option.
-                Parallel.ForEach<SiteCategory>(category2.SubCategory, new ParallelOptions
+                Parallel.ForEach<SiteCategory>(brand.SubCategory, new ParallelOptions
                 {
-                    MaxDegreeOfParallelism = Math.Max(1, Math.Min(category2.SubCategory.Count, 8))
+                    MaxDegreeOfParallelism = Math.Max(1, Math.Min(brand.SubCategory.Count, 8))
                 }, delegate (SiteCategory category, ParallelLoopState loopState) {
                     List<string> list = new List<string>();
                     // A subcategory with children of its own is fetched through each child's url;
@@ -379,14 +378,13 @@ namespace Velnefen.Search
                         list.Add(category["url"]);
                     }
                     ParallelOptions parallelOptions = new ParallelOptions {
-                        MaxDegreeOfParallelism = Math.Min(category2.SubCategory.Count, 8)
+                        MaxDegreeOfParallelism = Math.Min(brand.SubCategory.Count, 8)
                     };
                     Parallel.ForEach<string>(list, parallelOptions, delegate (string url) {
-                        Action<Record> body = null;
                         List<Record> searchResults = this._search.Do(new Condition {
                             Category = url
                         });
-                        Trace.WriteLine(string.Format("{0}[{1}]:{2}個 URL:[{3}]", new object[] { category2["name"], category["name"], searchResults.Count, url }));
+                        Trace.WriteLine(string.Format("{0}[{1}]:{2}個 URL:[{3}]", brand["name"], category["name"], searchResults.Count, url));
                         if (searchResults.Count > 0)
                         {
                             // One worker per result record; this branch runs only when there is at
@@ -394,31 +392,26 @@ namespace Velnefen.Search
                             ParallelOptions options = new ParallelOptions {
                                 MaxDegreeOfParallelism = searchResults.Count
                             };
-                            if (body == null)
-                            {
-                                // Details are requested only for records that came back with
-                                // neither a description nor image links, so already complete
-                                // listings cost no extra request.
-                                body = delegate (Record rec) {
-                                    if (((rec.Description.Length == 0) && (rec.ImageLinks.Count == 0)))
-                                    {
-                                        this._search.GetProductDetails(ref rec);
-                                    }
-                                };
-
-                            }
-                            Parallel.ForEach<Record>(searchResults, options, body);
+                            // Details are requested only for records that came back with
+                            // neither a description nor image links, so already complete
+                            // listings cost no extra request.
+                            Parallel.ForEach<Record>(searchResults, options, delegate (Record rec) {
+                                if (((rec.Description.Length == 0) && (rec.ImageLinks.Count == 0)))
+                                {
+                                    this._search.GetProductDetails(ref rec);
+                                }
+                            });
                         }
                     });
                     // Several loop bodies finish at once, so the counter is raised atomically
                     // before it is turned into a percentage of all subcategories.
                     Interlocked.Increment(ref index);
-                    worker.ReportProgress((int)((100.0 * index) / ((double)max)));
+                    worker.ReportProgress((int)(100.0 * index / max));
                 });
                 }
                 finally
                 {
-                this._search.OnProgressChanged -= value;
+                this._search.OnProgressChanged -= handler;
                 }
             }
         }
