@@ -218,13 +218,12 @@ namespace Velnefen.Search
             string path = "";
             if (data1 != null && data1.Where(d1 => d1["name"].Equals((string)Brand.SelectedItem)).ToArray().Count() == 1)
             {
-                List<SiteCategory> list1 = data1.Where(d1 => d1["name"].Equals((string)Brand.SelectedItem)).First().SubCategory;
-                System.Diagnostics.Debug.WriteLine(list1.Where(item => item["name"].Equals((string)Category1.SelectedItem)).First()[0]);
-                List<SiteCategory> list2 = data1.Where(d1 => d1["name"].Equals((string)Brand.SelectedItem)).First().SubCategory;
+                List<SiteCategory> categories1 = data1.Where(d1 => d1["name"].Equals((string)Brand.SelectedItem)).First().SubCategory;
+                System.Diagnostics.Debug.WriteLine(categories1.Where(item => item["name"].Equals((string)Category1.SelectedItem)).First()[0]);
                 // The path appended to the category URL is field 3 of the Category1 entry whose
                 // name matches the selection. It stays empty unless exactly one brand entry in
                 // data1 matches the selected brand.
-                path = list2.Where(item => item["name"].Equals((string)Category1.SelectedItem)).First()[3];
+                path = categories1.Where(item => item["name"].Equals((string)Category1.SelectedItem)).First()[3];
             }
             return path;
         }
@@ -312,7 +311,7 @@ namespace Velnefen.Search
            List<SiteCategory> d = new List<SiteCategory>();
            // Only the brand currently selected is handed to the worker, wrapped in a one-element
            // list.
-           d.Add((SiteCategory)data[Brand.SelectedIndex]);
+           d.Add(data[Brand.SelectedIndex]);
            WorkerFetchAll.RunWorkerAsync(d);
        }
 
