@@ -1,9 +1,3 @@
-using Json;
-using System;
-using System.Data.SqlClient;
-using System.Web;
-using System.Windows.Forms;
-
 namespace Json {
 	/// <summary>
 	/// Exposed to COM, so member order fixes the integer values callers see.
