@@ -210,8 +210,7 @@ namespace Velnefen.Search
                                 request.Referer = url;
                                 response = (HttpWebResponse)request.GetResponse();
                                 
-                                while (((response.StatusCode == HttpStatusCode.Found) || (response.StatusCode == HttpStatusCode.MovedPermanently))
-                                        || (response.StatusCode == HttpStatusCode.MovedPermanently))
+                                while ((response.StatusCode == HttpStatusCode.Found) || (response.StatusCode == HttpStatusCode.MovedPermanently))
                                 {
                                     response.Close();
                                     _uri = new Uri(_absoluteUri);
@@ -664,7 +663,7 @@ namespace Velnefen.Search
             {
                 string _html ;
                 
-                HttpStatusCode _httpStatusCode = DownloadHtml(url, encoding, out _html, referer);
+                DownloadHtml(url, encoding, out _html, referer);
 
                 htmlDocument = new HtmlDocument();
                 _html = _html.Replace("\t", "");
@@ -693,7 +692,7 @@ namespace Velnefen.Search
             try
             {
                 string _html;
-                HttpStatusCode _httpStatusCode = DownloadHtml(url, encoding, out _html, "");
+                DownloadHtml(url, encoding, out _html, "");
 
                 htmlDocument = new HtmlDocument();
 
@@ -750,7 +749,7 @@ namespace Velnefen.Search
             try{
                 request = (HttpWebRequest)WebRequest.Create(uri);
 
-                request.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.31 (KHTML, like Gecko) Chrome/26.0.1410.64 Safari/537.31"; ;
+                request.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.31 (KHTML, like Gecko) Chrome/26.0.1410.64 Safari/537.31";
                 request.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
                 request.Headers.Add("Accept-Language", "ja,zh-CN;q=0.8,zh;q=0.6");
                 request.Headers.Add("Accept-Charset",  "Shift_JIS,utf-8;q=0.7,*;q=0.3");
@@ -914,7 +913,7 @@ namespace Velnefen.Search
                 request.KeepAlive = true;
 
                 request.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
-                request.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.31 (KHTML, like Gecko) Chrome/26.0.1410.64 Safari/537.31"; ;
+                request.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.31 (KHTML, like Gecko) Chrome/26.0.1410.64 Safari/537.31";
 
                 // Origin always uses the http scheme with the request host, whatever the scheme of
                 // url.
