@@ -135,7 +135,7 @@ namespace Velnefen.Search
         public virtual Boolean GetExtendedInfo(out IDictionary<String, String> reference)
         {
             reference = _info;
-            return _info.Count > 0 ? true : false;
+            return _info.Count > 0;
 
         }
 
@@ -194,16 +194,15 @@ namespace Velnefen.Search
         //處理 image 資料夾超過2000筆路徑串接
         public static string GetFilePath(string base_path="./img", int max=2000)
         {
-            string temp = base_path;
             int index = 0;
             // The starting value is never used, since index is incremented before the first check,
             // and numbering starts at 1.
-            string path = temp + index.ToString();
+            string path = base_path + index.ToString();
             string[] entries = null;
             do
             {
                 index++;
-                path = temp + index.ToString();
+                path = base_path + index.ToString();
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
