@@ -178,19 +178,19 @@ namespace Velnefen.Search.Ikea
         }
         private void SetForcast(System.Xml.XmlNode node)
         {
-            string _vd = string.Empty;
-            int _as = 0;
+            string date = string.Empty;
+            int stock = 0;
             try
             {
-                _vd = node.SelectSingleNode("validDate").InnerText.Trim();
-                _as = Convert.ToInt32(node.SelectSingleNode("availableStock").InnerText.Trim());
+                date = node.SelectSingleNode("validDate").InnerText.Trim();
+                stock = Convert.ToInt32(node.SelectSingleNode("availableStock").InnerText.Trim());
             }
             catch
             {
             }
             // Forecast entries with no date are dropped; a repeated date throws and is swallowed
             // by the constructor's catch.
-            if (_vd != string.Empty) _forcast.Add(_vd, _as);
+            if (date != string.Empty) _forcast.Add(date, stock);
         }
 
         public string ShopName { get { return _ShopName; } }
@@ -200,9 +200,9 @@ namespace Velnefen.Search.Ikea
             // forecast shares that date, ToDictionary throws.
             get
             {
-                Dictionary<string, int> _new = new Dictionary<string, int>();
-                _new.Add(_ValidDate, _availableStock);
-                return _new.Concat(_forcast).ToDictionary(e => e.Key, e => e.Value);
+                Dictionary<string, int> current = new Dictionary<string, int>();
+                current.Add(_ValidDate, _availableStock);
+                return current.Concat(_forcast).ToDictionary(e => e.Key, e => e.Value);
             }
         }
     }
