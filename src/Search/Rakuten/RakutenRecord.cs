@@ -204,11 +204,11 @@ namespace Velnefen.Search.Rakuten
 
         private string _GetSummary(HtmlNodeCollection divs, string aspect)
         {
-            HtmlNode[] manu_array = divs.Where(
+            HtmlNode[] summary_array = divs.Where(
                         d => d.Id != null && d.Id.Equals(aspect)).ToArray();
-            if (manu_array.Count() == 1)
+            if (summary_array.Count() == 1)
             {
-                return manu_array[0].InnerText;
+                return summary_array[0].InnerText;
             }
             return string.Empty;
         }
